@@ -17,7 +17,7 @@ namespace DalvoNix
     /// (wrong == complicated)
     /// part == toggle, check
     /// </summary>
-    public class CheckToggleWrapper
+    public partial class CheckToggleWrapper
     {
         /// <summary>
         /// Caption and icon names for the unchecked state; the checked state uses _nameImageOn.

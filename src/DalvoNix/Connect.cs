@@ -1231,8 +1231,7 @@ namespace DalvoNix
         }
 
         /// <summary>
-        /// Removes the first attachment that IsSecurityAttachment accepts, then saves. The check
-        /// throws for any mail with attachments, and that exception escapes this handler.
+        /// Removes the first attachment that IsSecurityAttachment accepts, then saves.
         /// </summary>
         private void SentItems_ItemAdd(object Item)
         {
@@ -1255,7 +1254,7 @@ namespace DalvoNix
 
         private bool IsSecurityAttachment(Attachment attch)
         {
-            throw new Exception("The method or operation is not implemented.");
+            return Array.IndexOf(Properties.Settings.Default.AllSecurityAttachmentNames.Split(';'), attch.FileName) >= 0;
         }
 
         /// <summary>
@@ -1380,7 +1379,7 @@ namespace DalvoNix
         /// </summary>
         public void OnBeginShutdown(ref System.Array custom)
         {
-            Marshal.ReleaseComObject(pic);
+            if (Marshal.IsComObject(pic)) Marshal.ReleaseComObject(pic);
             DeleteTempDirs();
         }
 
@@ -1428,7 +1427,7 @@ namespace DalvoNix
                         myRibbonUI.Invalidate();
                     }
                 }
-                else
+                else if (Marshal.IsComObject(Inspector))
                     Marshal.ReleaseComObject(Inspector);
 
             }

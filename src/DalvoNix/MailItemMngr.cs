@@ -179,6 +179,7 @@ namespace DalvoNix
                         switch (Button.Name)
                         {
                             case "button":
+                            case "toggleButton":
                                 {
                                     // The control's parameter string contains inspectorId, so
                                     // controls on toolbars of different inspectors stay distinct.
@@ -254,8 +255,8 @@ namespace DalvoNix
                                     break;
                                 }
                             default:
-                                // Any element other than a button or comboBox aborts the whole
-                                // toolbar build.
+                                // Any element other than a button, toggleButton or comboBox aborts
+                                // the whole toolbar build.
                                 throw (new Exception("unknown control type"));
                         }
                         if (FirstInGroup)
@@ -278,10 +279,30 @@ namespace DalvoNix
             ctrl.Enabled = true;
         }
 
+        /// <summary>
+        /// The toolbar reaches the ribbon handler named by the XML's onChange/onAction. Those
+        /// handlers do not read their ribbon control, so null stands in for it.
+        /// </summary>
         private void AddEventsToCombobox(Office.CommandBarComboBox cmbx, string OnChange)
-        { }
+        {
+            System.Reflection.MethodInfo handler = GetType().GetMethod(OnChange);
+            cmbx.Change += delegate(Office.CommandBarComboBox Ctrl)
+            {
+                try { handler.Invoke(this, new object[] { null, Ctrl.Text }); }
+                catch (Exception ex) { TM.LoggerClass.LoggerObj.error(ex); }
+            };
+        }
         private void AddEventsToButton(Office.CommandBarButton btn, string Action)
-        { }
+        {
+            System.Reflection.MethodInfo handler = GetType().GetMethod(Action);
+            btn.Click += delegate(Office.CommandBarButton Ctrl, ref bool CancelDefault)
+            {
+                TM.LoggerClass.LoggerObj.user("Outlook 2003: user clicked on the \"" + Ctrl.Caption + "\" toolbar button");
+                // A toggle's handler also takes its new pressed state.
+                try { handler.Invoke(this, handler.GetParameters().Length == 1 ? new object[] { null } : new object[] { null, !DelayDeliveryEnabled }); }
+                catch (Exception ex) { TM.LoggerClass.LoggerObj.error(ex); }
+            };
+        }
         #region Accessors
         public event MailItemMngrEventHandler Item_Closed
         {
@@ -818,7 +839,8 @@ namespace DalvoNix
         public void OnRibbonTreatNumbersAsChange(Office.IRibbonControl RibbonControl, string text) { TM.LoggerClass.LoggerObj.user("Outlook 2007: user set the \"Treat Numbers As\" combo box to \"" + text + "\""); TreatNumbersAsChange(text); }
         public void OnRibbonCharactersCounterButton(Office.IRibbonControl RibbonControl) { UpdateCharCountOnRibbon(); }
         /// <summary>
-        /// Does nothing while the composer, multimedia form or recorder is open.
+        /// Does nothing while the composer, multimedia form or recorder is open. Pressing it on
+        /// asks for the time; pressing it off clears the schedule.
         /// </summary>
         public void OnRibbonDelayDeliveryToggle(Office.IRibbonControl RibbonControl, bool Pressed)
         {
@@ -832,11 +854,17 @@ namespace DalvoNix
             if (RecorderDialog != null && RecorderDialog.IsOpen() == 1)
                 return;
 
+            if (!Pressed)
+            {
+                TM.LoggerClass.LoggerObj.user("Outlook 2007: user turned delayed delivery off");
+                DelayDeliveryEnabled = false;
+                dtDeliverDateTime = DateTime.MinValue;
+                return;
+            }
             DelayDeliveryForm f = new DelayDeliveryForm(this);
             f.FormClosed += new System.Windows.Forms.FormClosedEventHandler(DelayDelivery_OnClosed);
             f.ShowDialog();
             f.Dispose();
-            Pressed = DelayDeliveryEnabled;
         }
         /// <summary>
         /// The toggle state shown on the ribbon always comes from DelayDeliveryEnabled.
