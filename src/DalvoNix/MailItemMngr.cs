@@ -213,13 +213,18 @@ namespace DalvoNix
                                         CommandButton.Style = Office.MsoButtonStyle.msoButtonIconAndCaption;
                                         IPictureDisp image, imageMask;
                                         image = MenuToolbalMNGR.GetPic(image_mso, out imageMask);
-                                        Image img = Image.FromHbitmap(new System.IntPtr(image.Handle));
+                                        // A 64-bit process gets no 32-bit bitmap handle (Handle
+                                        // is 0), so the button keeps its default face there.
+                                        if (image.Handle != 0)
+                                        {
+                                            Image img = Image.FromHbitmap(new System.IntPtr(image.Handle));
 
-                                        // PasteFace takes the image from the clipboard. FaceId 0
-                                        // clears any built-in face first.
-                                        Clipboard.SetDataObject(img, true);
-                                        CommandButton.FaceId = 0;
-                                        CommandButton.PasteFace();
+                                            // PasteFace takes the image from the clipboard. FaceId 0
+                                            // clears any built-in face first.
+                                            Clipboard.SetDataObject(img, true);
+                                            CommandButton.FaceId = 0;
+                                            CommandButton.PasteFace();
+                                        }
                                     }
                                     else
 

@@ -213,16 +213,6 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         /// <summary>
-        /// Host side: adds a contact to the address book.
-        /// </summary>
-        public AddressEntry AddContact(string name, string address)
-        {
-            AddressEntry entry = NewEntry(name, address, OlDisplayType.olUser);
-            addressBook.Add(entry);
-            return entry;
-        }
-
-        /// <summary>
         /// Host side: adds a private distribution list; each member is "Name &lt;address&gt;"
         /// or an address.
         /// </summary>

@@ -21,26 +21,24 @@ namespace OutlookHost
             int space = line.IndexOf(' ');
             string name = space < 0 ? line : line.Substring(0, space);
             string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
-            string[] p = arg.Split(new[] { '|' }).Select(s => s.Trim()).Concat(new[] { "", "", "", "" }).ToArray();
+            string first = arg.Split(' ')[0], rest = arg.Substring(first.Length).Trim();
+            string[] p = arg.Split('|').Select(s => s.Trim()).Concat(new[] { "", "", "" }).ToArray();
             switch (name = name.ToLowerInvariant())
             {
                 case "bars":
                     foreach (Office.CommandBar bar in arg == "compose" ? Inspector().CommandBars : explorer.CommandBars)
                     {
-                        Say("bar \"" + bar.Name + "\" visible=" + bar.Visible + " position=" + (int)bar.Position + " row=" + bar.RowIndex + " top=" + bar.Top + " left=" + bar.Left);
+                        Say("bar \"" + bar.Name + "\" visible=" + bar.Visible + " position=" + (int)bar.Position + " row=" + bar.RowIndex + " top/left=" + bar.Top + "/" + bar.Left);
                         ListControls(bar, "  ");
                     }
                     break;
                 case "click":
-                    Office.CommandBarControl control = FindControl(arg);
+                case "combo":
+                    Office.CommandBarControl control = FindControl(first);
+                    if (name == "combo")
+                        ((Office.CommandBarComboBox)control).Text = rest;
                     control.Execute();
                     Say(Describe(control));
-                    break;
-                case "combo":
-                    Office.CommandBarComboBox combo = (Office.CommandBarComboBox)FindControl(arg.Split(' ')[0]);
-                    combo.Text = arg.Substring(arg.Split(' ')[0].Length).Trim();
-                    combo.Execute();
-                    Say(Describe(combo));
                     break;
                 case "new":
                     Outlook.MailItem created = (Outlook.MailItem)app.CreateItem(Outlook.OlItemType.olMailItem);
@@ -54,7 +52,7 @@ namespace OutlookHost
                     {
                         Outlook.Recipient recipient = Mail().Recipients.Add(address.Trim());
                         recipient.Resolve();
-                        recipient.Type = (int)(name == "to" ? Outlook.OlMailRecipientType.olTo : name == "cc" ? Outlook.OlMailRecipientType.olCC : Outlook.OlMailRecipientType.olBCC);
+                        recipient.Type = name == "to" ? 1 : name == "cc" ? 2 : 3; // olTo, olCC, olBCC
                         Say(Describe(recipient));
                     }
                     break;
@@ -65,22 +63,19 @@ namespace OutlookHost
                     Mail().Body = arg.Replace("\\n", "\r\n");
                     break;
                 case "attach":
-                    Outlook.Attachment attachment = Mail().Attachments.Add(System.IO.Path.GetFullPath(arg), Outlook.OlAttachmentType.olByValue);
-                    Say("attachment " + attachment.FileName + " " + attachment.Size + " bytes");
+                    Say(Mail().Attachments.Add(System.IO.Path.GetFullPath(arg), Outlook.OlAttachmentType.olByValue).Size + " bytes");
                     break;
                 case "show":
                     Describe(Mail(), "");
                     break;
                 case "ribbon":
                     XmlDocument doc = LoadRibbon();
-                    string[] calls = ribbonUI.TakeCalls();
-                    if (calls.Length > 0)
-                        Say("invalidated: " + string.Join(", ", calls.Distinct()));
+                    Say("invalidated: " + string.Join(", ", ribbonUI.TakeCalls().Distinct()));
                     foreach (XmlElement e in doc.GetElementsByTagName("*").Cast<XmlElement>().Where(e => e.HasAttribute("id")))
                         Say(Describe(e));
                     break;
                 case "press":
-                    Press(arg.Split(' ')[0], arg.Substring(arg.Split(' ')[0].Length).Trim());
+                    Press(first, rest);
                     break;
                 case "send":
                     Outlook.MailItem mail = Mail();
@@ -104,9 +99,6 @@ namespace OutlookHost
                     int slash = arg.LastIndexOf('\\');
                     Say(app.FindFolder(slash < 0 ? "" : arg.Substring(0, slash)).Folders.Add(arg.Substring(slash + 1)).FolderPath);
                     break;
-                case "contact":
-                    Say(Describe(app.Session.AddContact(p[0], p[1])));
-                    break;
                 case "dl":
                     Say(Describe(app.Session.AddDistList(p[0], p[1].Split(';').Select(m => m.Trim()).Where(m => m != ""))));
                     break;
@@ -118,19 +110,19 @@ namespace OutlookHost
                         Say("  #" + ++number + " " + Describe(c));
                     break;
                 case "type":
-                    DialogControls(Dialog())[int.Parse(arg.Split(' ')[0].TrimStart('#')) - 1].Text = arg.Substring(arg.Split(' ')[0].Length).Trim();
+                    DialogControls(Dialog())[int.Parse(first.TrimStart('#')) - 1].Text = rest;
                     break;
                 case "check":
                     Check(arg.EndsWith(" off") ? arg.Substring(0, arg.Length - 4).Trim() : arg, !arg.EndsWith(" off"));
                     break;
                 case "push":
-                    Button button = DialogControls(Dialog()).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == arg);
-                    if (button == null)
-                        throw new ArgumentException("no button \"" + arg + "\"");
-                    button.PerformClick();
+                    DialogControls(Dialog()).OfType<Button>().First(b => b.Text.Replace("&", "") == arg).PerformClick();
                     break;
                 case "quit":
-                    mainForm.Close();
+                    foreach (Form f in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f != mainForm).ToArray())
+                        f.Close();
+                    ShutDown();
+                    mainForm.BeginInvoke(new Action(Exit));
                     break;
                 default:
                     throw new ArgumentException("unknown command \"" + name + "\" (see COMMANDS.md)");
@@ -147,7 +139,6 @@ namespace OutlookHost
 
         static Outlook.MailItem Mail() { return (Outlook.MailItem)Inspector().CurrentItem; }
 
-        #region command bars
         static Office.CommandBarControl FindControl(string tag)
         {
             Office.CommandBarControl control = explorer.CommandBars.FindControl(Type.Missing, Type.Missing, tag, Type.Missing);
@@ -168,9 +159,7 @@ namespace OutlookHost
             }
         }
 
-        /// <summary>
-        /// A toggle's state shows as its picture, whose text is the image name.
-        /// </summary>
+        // A toggle's state shows as its picture, whose text is the image name.
         static string Describe(Office.CommandBarControl c)
         {
             string text = c.Type.ToString().Substring(10) + " \"" + c.Caption + "\" tag=" + c.Tag + " tip=\"" + c.TooltipText + "\" visible=" + c.Visible + " enabled=" + c.Enabled;
@@ -182,12 +171,8 @@ namespace OutlookHost
                 text += " text=\"" + combo.Text + "\" items=" + string.Join("|", Enumerable.Range(1, combo.ListCount).Select(combo.get_List));
             return text;
         }
-        #endregion
 
-        #region ribbon
-        /// <summary>
-        /// The add-in's compose ribbon, read once; its onLoad gets the host's IRibbonUI.
-        /// </summary>
+        // The add-in's compose ribbon, read once; its onLoad gets the host's IRibbonUI.
         static XmlDocument LoadRibbon()
         {
             if (ribbonXml != null)
@@ -215,10 +200,8 @@ namespace OutlookHost
             return new Office.HostRibbonControl { Id = e.GetAttribute("id"), Tag = e.GetAttribute("tag"), Context = app.ActiveInspector() };
         }
 
-        /// <summary>
-        /// One ribbon element as the add-in describes it now: each get* callback is called (a
-        /// static attribute is shown when there is no callback).
-        /// </summary>
+        // A ribbon element as the add-in describes it now: each get* callback is called (without
+        // one, the static attribute is shown).
         static string Describe(XmlElement e)
         {
             Office.HostRibbonControl control = RibbonControl(e);
@@ -250,15 +233,11 @@ namespace OutlookHost
             }
         }
 
-        /// <summary>
-        /// A button's onAction, a toggle's onAction with the new state (the given one, or the
-        /// opposite of getPressed), a combo box's onChange with the text.
-        /// </summary>
+        // A button's onAction, a toggle's onAction with the new state (the given one, or the
+        // opposite of getPressed), a combo box's onChange with the text.
         static void Press(string id, string value)
         {
-            XmlElement e = LoadRibbon().GetElementsByTagName("*").Cast<XmlElement>().FirstOrDefault(x => x.GetAttribute("id") == id);
-            if (e == null)
-                throw new ArgumentException("no ribbon control \"" + id + "\"");
+            XmlElement e = LoadRibbon().GetElementsByTagName("*").Cast<XmlElement>().First(x => x.GetAttribute("id") == id);
             Office.HostRibbonControl control = RibbonControl(e);
             if (e.LocalName == "toggleButton")
             {
@@ -271,9 +250,7 @@ namespace OutlookHost
                 Call(e.GetAttribute("onAction"), control);
             Say(Describe(e));
         }
-        #endregion
 
-        #region folders and items
         static void ListFolder(Outlook.MAPIFolder folder)
         {
             Say(folder.FolderPath + " (" + folder.Items.Count + " items)" + (folder.WebViewOn ? " web view " + folder.WebViewURL : ""));
@@ -313,12 +290,8 @@ namespace OutlookHost
                 text += ": " + string.Join(", ", entry.Members.Cast<Outlook.AddressEntry>().Select(m => m.Name + " <" + m.Address + ">"));
             return text + "]";
         }
-        #endregion
 
-        #region dialogs
-        /// <summary>
-        /// The newest open window other than the main one.
-        /// </summary>
+        // The newest open window other than the main one.
         static Form Dialog()
         {
             Form dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mainForm);
@@ -345,21 +318,12 @@ namespace OutlookHost
             string text = c.GetType().Name + " \"" + c.Text + "\"";
             if (c is CheckBox box)
                 text += " checked=" + box.Checked;
-            if (c is RadioButton radio)
-                text += " checked=" + radio.Checked;
             if (c is CheckedListBox list)
                 text += " items: " + string.Join(", ", list.Items.Cast<object>().Select((item, i) => (list.GetItemChecked(i) ? "[x] " : "[ ] ") + item));
-            else if (c is ListBox listBox)
-                text += " items: " + string.Join(", ", listBox.Items.Cast<object>());
-            else if (c is ComboBox comboBox)
-                text += " items: " + string.Join(", ", comboBox.Items.Cast<object>());
             return text;
         }
 
-        /// <summary>
-        /// Ticks (or with "off" clears) the check box, radio button or checked-list item with
-        /// this text in the open dialog.
-        /// </summary>
+        // Ticks (or with "off" clears) the check box or checked-list item with this text.
         static void Check(string text, bool on)
         {
             foreach (Control c in DialogControls(Dialog()))
@@ -367,11 +331,6 @@ namespace OutlookHost
                 if (c is CheckBox box && box.Text.Replace("&", "") == text)
                 {
                     box.Checked = on;
-                    return;
-                }
-                if (c is RadioButton radio && radio.Text.Replace("&", "") == text)
-                {
-                    radio.Checked = on;
                     return;
                 }
                 CheckedListBox list = c as CheckedListBox;
@@ -384,6 +343,5 @@ namespace OutlookHost
             }
             throw new ArgumentException("nothing to check named \"" + text + "\"");
         }
-        #endregion
     }
 }

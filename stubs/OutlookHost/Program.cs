@@ -26,6 +26,7 @@ namespace OutlookHost
         static object addin;
         static Form mainForm;
         static bool shutDown;
+        static readonly Thread mainThread = Thread.CurrentThread;
 
         [STAThread]
         static void Main(string[] args)
@@ -41,7 +42,13 @@ namespace OutlookHost
             }
             System.Windows.Forms.Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             System.Windows.Forms.Application.ThreadException += (s, e) => Say("add-in exception: " + Message(e.Exception));
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => Say("add-in exception: " + e.ExceptionObject);
+            // An exception ending an add-in thread is printed; that thread then waits for the quit,
+            // so the runtime does not end the host.
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+            {
+                Say("add-in exception: " + Message((Exception)e.ExceptionObject));
+                Exit();
+            };
             // The add-in's own references are looked up beside it.
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
@@ -63,7 +70,7 @@ namespace OutlookHost
             mainForm.Controls.Add(new Label
             {
                 Dock = DockStyle.Fill,
-                Text = "Stand-in Outlook " + version + "\nAdd-in: " + addinPath + "\nType commands on standard input (see COMMANDS.md)."
+                Text = "Outlook " + version + " stand-in, add-in " + addinPath + ": commands on standard input"
             });
             mainForm.Shown += (s, e) =>
             {
@@ -71,23 +78,48 @@ namespace OutlookHost
                 new Thread(ReadCommands) { IsBackground = true }.Start();
             };
             mainForm.FormClosing += (s, e) => ShutDown();
-            System.Windows.Forms.Application.Run(mainForm);
+            System.Windows.Forms.Application.Idle += (s, e) =>
+            {
+                if (started == Volatile.Read(ref posted))
+                    ready.Set();
+            };
+            // Under Mono an exception from an add-in timer leaves the message loop: print it and
+            // go on.
+            while (!mainForm.IsDisposed)
+            {
+                try
+                {
+                    System.Windows.Forms.Application.Run(mainForm);
+                }
+                catch (Exception ex)
+                {
+                    Say("add-in exception: " + Message(ex));
+                }
+            }
+            Exit();
+        }
+
+        static readonly ManualResetEvent quitting = new ManualResetEvent(false);
+
+        // Ends the process (threads the add-in left running do not keep it alive). Called by the
+        // UI thread at quit, and by add-in threads stopped by an exception, which wait for that.
+        static void Exit()
+        {
+            if (Thread.CurrentThread != mainThread)
+                quitting.WaitOne();
+            quitting.Set();
             Console.Out.Flush();
-            // Threads the add-in left running do not keep the host alive.
             Environment.Exit(0);
         }
 
         static bool HasRibbon { get { return int.Parse(app.Version.Split('.')[0]) >= 12; } }
 
-        /// <summary>
-        /// Creates the class whose ProgId is "DalvoNix.Connect" and connects it as Outlook does
-        /// at start-up.
-        /// </summary>
+        // Creates the class whose ProgId is "DalvoNix.Connect" and connects it as Outlook does
+        // at start-up.
         static void Connect(string path)
         {
             Assembly assembly = Assembly.LoadFrom(path);
-            Type type = assembly.GetExportedTypes().FirstOrDefault(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false)
-                .Cast<ProgIdAttribute>().Any(a => a.Value == "DalvoNix.Connect"));
+            Type type = assembly.GetExportedTypes().FirstOrDefault(t => Marshal.GenerateProgIdForType(t) == "DalvoNix.Connect");
             if (type == null)
                 throw new InvalidOperationException("no class with ProgId \"DalvoNix.Connect\" in " + path);
             addin = Activator.CreateInstance(type);
@@ -95,13 +127,11 @@ namespace OutlookHost
             Array custom = new object[0];
             extensibility.OnConnection(app, ext_ConnectMode.ext_cm_Startup, "DalvoNix.Connect", ref custom);
             extensibility.OnStartupComplete(ref custom);
-            Say("connected " + type.FullName + " to Outlook " + app.Version + ", window \"" + explorer.Caption + "\"");
+            Say("connected " + type.FullName + " to Outlook " + app.Version);
         }
 
-        /// <summary>
-        /// Closing the main window: the explorer closes, then the add-in is told the host shuts
-        /// down. A failing step is printed and the next one still runs.
-        /// </summary>
+        // Closing the main window: the explorer closes, then the add-in is told the host shuts
+        // down. A failing step is printed and the next one still runs.
         static void ShutDown()
         {
             if (shutDown)
@@ -117,33 +147,36 @@ namespace OutlookHost
             addin = null;
         }
 
-        /// <summary>
-        /// Standard input, line by line, each run on the UI thread. BeginInvoke does not wait, so
-        /// while a command shows a modal dialog the next commands run inside that dialog's loop.
-        /// End of input quits.
-        /// </summary>
+        static int posted, started;
+        static readonly ManualResetEvent ready = new ManualResetEvent(false);
+
+        // Standard input, line by line, each run on the UI thread. The next line is sent once the
+        // UI is idle after the last one started: it has ended, or it waits in a modal dialog
+        // (the next commands then run inside that dialog). End of input quits.
         static void ReadCommands()
         {
-            try
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
             {
-                string line;
-                while ((line = Console.In.ReadLine()) != null)
-                {
-                    string command = line.Trim();
-                    if (command != "" && !command.StartsWith("#"))
-                        mainForm.BeginInvoke(new Action(() => Execute(command, () => Run(command))));
-                }
-                mainForm.BeginInvoke(new Action(() => Execute("quit", () => Run("quit"))));
+                if (line.Trim() != "" && !line.Trim().StartsWith("#"))
+                    Post(line.Trim());
             }
-            catch (InvalidOperationException)
-            {
-                // The main window is already gone.
-            }
+            Post("quit");
         }
 
-        /// <summary>
-        /// Echoes the command, runs it and ends with "ok" or "error: ...".
-        /// </summary>
+        static void Post(string command)
+        {
+            int number = Interlocked.Increment(ref posted);
+            ready.Reset();
+            mainForm.BeginInvoke(new Action(() =>
+            {
+                started = number;
+                Execute(command, () => Run(command));
+            }));
+            ready.WaitOne();
+        }
+
+        // Echoes the command, runs it and ends with "ok" or "error: ...".
         static void Execute(string command, Action action)
         {
             Say("> " + command);
