@@ -112,7 +112,9 @@ namespace DalvoNix
                 _CheckForward = _mmmngr.GetToggleById(CheckToggleWrapper.CONTROL_NAME_EMAIL_FORWARDING);
                 _CheckReminder = _mmmngr.GetToggleById(CheckToggleWrapper.CONTROL_NAME_REMINDER);
                 _CheckReenableCostBtn = _mmmngr.GetToggleById("TMM.ReenableCostMessage");
-                if (CheckForward)
+                // Forwarding and reminders that were on resume only once the gateway accepts the
+                // stored login; forwarding also needs a chosen folder, as ManageNotifyFolders asks.
+                if ((CheckForward || CheckReminder) && Globals.TryLogin() && CheckForward && GetFoldersNames().Count > 0)
                 {
                     _EnableEmailForwarding = true;
                     AddEventsToForwardedFolders();

@@ -113,22 +113,24 @@ namespace TeleMessage
                 using (Form f = MakeDialog("Connection Settings", true,
                     Caption("Gateway (host:port); leave empty to use the ini file's:"), server))
                 {
-                    while (f.ShowDialog(owner as IWin32Window) == DialogResult.OK)
+                    f.FormClosing += (s, e) =>
                     {
                         string value = server.Text.Trim();
                         int colon = value.LastIndexOf(':');
                         int port;
-                        if (value == "")
-                            key.DeleteValue("Server", false);
-                        else if (colon > 0 && int.TryParse(value.Substring(colon + 1), out port) && port > 0 && port < 65536)
-                            key.SetValue("Server", value);
-                        else
+                        if (f.DialogResult == DialogResult.OK && value != "" &&
+                            !(colon > 0 && int.TryParse(value.Substring(colon + 1), out port) && port > 0 && port < 65536))
                         {
-                            MessageBox.Show(f, "Enter the gateway as host:port, for example 127.0.0.1:8765.", "Connection Settings");
-                            continue;
+                            MessageBox.Show(f, "Enter the gateway as host:port, for example 127.0.0.1:8765.", "Invalid address");
+                            e.Cancel = true;
                         }
+                    };
+                    if (f.ShowDialog(owner as IWin32Window) != DialogResult.OK)
                         return;
-                    }
+                    if (server.Text.Trim() == "")
+                        key.DeleteValue("Server", false);
+                    else
+                        key.SetValue("Server", server.Text.Trim());
                 }
             }
         }
