@@ -121,7 +121,9 @@ namespace DalvoNix
             }
             finally
             {
-                Clipboard.SetDataObject(oldClipboard);
+                // An empty clipboard reads back as null under Mono, and null cannot be set.
+                if (oldClipboard != null)
+                    Clipboard.SetDataObject(oldClipboard);
             }
             TM.LoggerClass.LoggerObj.debug("CreateOutlook2003Toolbars():Finished Functionx");
             ourBar.Visible = true;

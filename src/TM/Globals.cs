@@ -293,7 +293,7 @@ namespace TM.Config
             {
                 string user = GeneralSettings.UserName;
                 string password = GeneralSettings.Password;
-                if (user.Length > 0)
+                if (user.Length > 0 && password.Length > 0)
                 {
                     string refusal = CheckLogin(user, password);
                     if (refusal == null)

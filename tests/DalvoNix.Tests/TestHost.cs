@@ -55,6 +55,37 @@ namespace DalvoNix.Tests
     }
 
     /// <summary>
+    /// The add-in's log and ini files, as a user or an administrator would read and edit them.
+    /// </summary>
+    static class Files
+    {
+        public static readonly string AddInLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Telemessage", "DalvoNix.log");
+
+        public static long LogLength { get { return File.Exists(AddInLog) ? new FileInfo(AddInLog).Length : 0; } }
+
+        public static string LogSince(long length)
+        {
+            return File.ReadAllText(AddInLog).Substring((int)length);
+        }
+
+        /// <summary>Puts key=value first in the section of the Outlook ini until disposed.</summary>
+        public static IDisposable Ini(string section, string key, string value)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoNixOutlook.ini");
+            string original = File.ReadAllText(path);
+            File.WriteAllText(path, original.Replace("[" + section + "]", "[" + section + "]\n" + key + "=" + value));
+            return new Restore(() => File.WriteAllText(path, original));
+        }
+
+        class Restore : IDisposable
+        {
+            readonly Action action;
+            public Restore(Action action) { this.action = action; }
+            public void Dispose() { action(); }
+        }
+    }
+
+    /// <summary>
     /// Outlook's stand-in with the add-in connected the way the host program connects it, and a
     /// user who answers the dialogs it shows.
     /// </summary>
@@ -111,6 +142,18 @@ namespace DalvoNix.Tests
             return true;
         }
 
+        /// <summary>Types into the dialog's named fields, then presses OK.</summary>
+        public Host Login(string user, string password)
+        {
+            return Then(f =>
+            {
+                if (f.Text != "Login") return false;
+                All(f).OfType<TextBox>().First(t => t.Name == "UserName").Text = user;
+                All(f).OfType<TextBox>().First(t => t.Name == "Password").Text = password;
+                return Click(f, "OK");
+            });
+        }
+
         public static IEnumerable<Control> All(Control c)
         {
             foreach (Control child in c.Controls)
@@ -126,15 +169,14 @@ namespace DalvoNix.Tests
             if (f == null || f.Tag as string == "seen") return;
             FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             string shown = f.Text + (text != null ? ": " + text.GetValue(f) : "");
+            f.Tag = "seen";
             if (answers.Count > 0 && answers.Peek()(f))
             {
                 answers.Dequeue();
-                f.Tag = "seen";
                 Shown.Add(shown);
             }
-            else if (answers.Count == 0)
+            else
             {
-                f.Tag = "seen";
                 Shown.Add(shown + " (unexpected)");
                 f.Close();
             }
