@@ -123,6 +123,8 @@ namespace TeleMessage
                         {
                             MessageBox.Show(f, "Enter the gateway as host:port, for example 127.0.0.1:8765.", "Invalid address");
                             e.Cancel = true;
+                            server.Focus();
+                            server.SelectAll();
                         }
                     };
                     if (f.ShowDialog(owner as IWin32Window) != DialogResult.OK)
