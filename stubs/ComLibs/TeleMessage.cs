@@ -193,7 +193,9 @@ namespace TeleMessage
 
         static Label Caption(string text)
         {
-            return new Label { Text = text, AutoSize = true, MaximumSize = new Size(300, 0) };
+            Label label = new Label { Text = text, Width = 300 };
+            label.Height = TextRenderer.MeasureText(text, label.Font, new Size(300, 0), TextFormatFlags.WordBreak).Height + 2;
+            return label;
         }
 
         static TextBox Field(string name, string text)
@@ -218,7 +220,7 @@ namespace TeleMessage
             {
                 c.Location = new Point(12, y);
                 f.Controls.Add(c);
-                y += c.PreferredSize.Height + 8;
+                y += (c.AutoSize ? c.PreferredSize.Height : c.Height) + 8;
             }
             Button ok = new Button { Name = "OK", Text = "OK", DialogResult = DialogResult.OK, Location = new Point(withCancel ? 156 : 237, y + 4) };
             f.Controls.Add(ok);

@@ -144,6 +144,9 @@ namespace OutlookHost
             Office.CommandBarControl control = explorer.CommandBars.FindControl(Type.Missing, Type.Missing, tag, Type.Missing);
             if (control == null && app.ActiveInspector() != null)
                 control = Inspector().CommandBars.FindControl(Type.Missing, Type.Missing, tag, Type.Missing);
+            // The Outlook 2003 compose toolbar names its controls by the Parameter of Controls.Add.
+            if (control == null && app.ActiveInspector() != null)
+                control = Inspector().CommandBars.Cast<Office.CommandBar>().SelectMany(b => b.Controls.Cast<Office.CommandBarControl>()).FirstOrDefault(c => c.Parameter == tag);
             if (control == null)
                 throw new ArgumentException("no control with tag \"" + tag + "\"");
             return control;
