@@ -149,7 +149,7 @@ namespace MMSSenderLib
                     body.Append("<img src=\"" + CopyPart(dir, n, s.Image) + "\" region=\"Image\"/>");
                 if (s.Text != "")
                 {
-                    File.WriteAllText(Path.Combine(dir, "slide" + n + ".txt"), s.Text, Encoding.UTF8);
+                    File.WriteAllText(Path.Combine(dir, "slide" + n + ".txt"), s.Text, new UTF8Encoding(false));
                     body.Append("<text src=\"slide" + n + ".txt\" region=\"Text\"/>");
                 }
                 if (s.Sound != "")

@@ -82,17 +82,17 @@ namespace PICLOADERCOMLib
         {
             Bitmap copy = new Bitmap(Loaded());
             copy.MakeTransparent(ColorTranslator.FromWin32(color));
-            return new Picture(copy, tag, Picture.PICTYPE_BITMAP);
+            return new PictureDisp(copy, tag, PictureDisp.PICTYPE_BITMAP);
         }
 
         public IPictureDisp PictureDispatch
         {
-            get { return new Picture(Loaded(), tag, Type == EPictureType.ICONFILEIMAGE ? Picture.PICTYPE_ICON : Picture.PICTYPE_BITMAP); }
+            get { return new PictureDisp(Loaded(), tag, Type == EPictureType.ICONFILEIMAGE ? PictureDisp.PICTYPE_ICON : PictureDisp.PICTYPE_BITMAP); }
         }
 
         public IPictureDisp BitmapFromIcon
         {
-            get { return new Picture(Loaded(), tag, Picture.PICTYPE_BITMAP); }
+            get { return new PictureDisp(Loaded(), tag, PictureDisp.PICTYPE_BITMAP); }
         }
 
         // The Office button mask: black where the image shows, white where it is transparent.
@@ -105,7 +105,7 @@ namespace PICLOADERCOMLib
                 for (int x = 0; x < image.Width; x++)
                     for (int y = 0; y < image.Height; y++)
                         mask.SetPixel(x, y, image.GetPixel(x, y).A < 128 ? Color.White : Color.Black);
-                return new Picture(mask, tag + " mask", Picture.PICTYPE_BITMAP);
+                return new PictureDisp(mask, tag + " mask", PictureDisp.PICTYPE_BITMAP);
             }
         }
 
@@ -118,14 +118,14 @@ namespace PICLOADERCOMLib
     }
 
     // A managed picture: holds the bitmap; ToString() is the tag it was loaded by.
-    public class Picture : IPictureDisp
+    public class PictureDisp : IPictureDisp
     {
         internal const short PICTYPE_BITMAP = 1, PICTYPE_ICON = 3;
         readonly string tag;
         readonly short type;
         IntPtr hbitmap;
 
-        internal Picture(Bitmap bitmap, string tag, short type)
+        internal PictureDisp(Bitmap bitmap, string tag, short type)
         {
             Bitmap = bitmap;
             this.tag = tag;
@@ -160,15 +160,15 @@ namespace PICLOADERCOMLib
             get { return type; }
         }
 
-        // In HIMETRIC units (0.01 mm).
+        // In HIMETRIC units (0.01 mm), at 96 pixels per inch.
         public int Width
         {
-            get { return (int)(Bitmap.Width * 2540 / Bitmap.HorizontalResolution); }
+            get { return Bitmap.Width * 2540 / 96; }
         }
 
         public int Height
         {
-            get { return (int)(Bitmap.Height * 2540 / Bitmap.VerticalResolution); }
+            get { return Bitmap.Height * 2540 / 96; }
         }
 
         public void Render(int hdc, int x, int y, int cx, int cy, int xSrc, int ySrc, int cxSrc, int cySrc, IntPtr prcWBounds)
