@@ -57,7 +57,7 @@ namespace MMSSenderLib
             if (visible)
                 return;
             visible = true;
-            form = DialogThread.Show(() =>
+            form = Dialog.Show(() =>
             {
                 Form f = new ComposerForm(slides, result => slides = result);
                 f.FormClosed += (s, e) => visible = false;
@@ -173,7 +173,7 @@ namespace MMSSenderLib
 
         public void Close()
         {
-            DialogThread.Close(form);
+            Dialog.Close(form);
         }
 
         // The dialog's thread ends with its window; quitting also removes the loaded media.
@@ -204,7 +204,7 @@ namespace MMSSenderLib
                 return;
             this.soundFile = Path.GetFullPath(Path.Combine(Path.GetTempPath(), soundFile));
             open = true;
-            form = DialogThread.Show(() =>
+            form = Dialog.Show(() =>
             {
                 Form f = new RecorderForm(this.soundFile);
                 f.FormClosed += (s, e) => open = false;
@@ -225,7 +225,7 @@ namespace MMSSenderLib
 
         public void Close()
         {
-            DialogThread.Close(form);
+            Dialog.Close(form);
         }
 
         // The dialog's thread ends with its window, so there is nothing more to quit.
@@ -235,7 +235,7 @@ namespace MMSSenderLib
         }
     }
 
-    static class DialogThread
+    static class Dialog
     {
         // Makes the form on a new UI thread, runs it there and returns once it is shown.
         internal static Form Show(Func<Form> make)
@@ -308,23 +308,23 @@ namespace MMSSenderLib
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(520, 330);
 
-            DialogThread.Add(this, new Label { Text = "Slides:" }, 12, 12, 140);
-            list = DialogThread.Add(this, new ListBox { Name = "Slides", Height = 220 }, 12, 30, 156);
-            DialogThread.AddButton(this, "AddSlide", "Add", 12, 256, (s, e) => { work.Add(new Slide()); Fill(work.Count - 1); });
-            DialogThread.AddButton(this, "RemoveSlide", "Remove", 93, 256, (s, e) => Remove());
+            Dialog.Add(this, new Label { Text = "Slides:" }, 12, 12, 140);
+            list = Dialog.Add(this, new ListBox { Name = "Slides", Height = 220 }, 12, 30, 156);
+            Dialog.AddButton(this, "AddSlide", "Add", 12, 256, (s, e) => { work.Add(new Slide()); Fill(work.Count - 1); });
+            Dialog.AddButton(this, "RemoveSlide", "Remove", 93, 256, (s, e) => Remove());
 
-            DialogThread.Add(this, new Label { Text = "Text:" }, 180, 12, 300);
-            slideText = DialogThread.Add(this, new TextBox { Name = "SlideText", Multiline = true, Height = 120 }, 180, 30, 328);
-            DialogThread.Add(this, new Label { Text = "Image file:" }, 180, 160, 300);
-            imageFile = DialogThread.Add(this, new TextBox { Name = "ImageFile" }, 180, 178, 247);
-            DialogThread.AddButton(this, "BrowseImage", "Browse...", 433, 176, (s, e) => Browse(imageFile, "Images|*.jpg;*.jpeg;*.gif;*.png;*.bmp|All files|*.*"));
-            DialogThread.Add(this, new Label { Text = "Sound file:" }, 180, 208, 300);
-            soundFile = DialogThread.Add(this, new TextBox { Name = "SoundFile" }, 180, 226, 247);
-            DialogThread.AddButton(this, "BrowseSound", "Browse...", 433, 224, (s, e) => Browse(soundFile, "Sounds|*.wav;*.amr;*.mid;*.mp3|All files|*.*"));
+            Dialog.Add(this, new Label { Text = "Text:" }, 180, 12, 300);
+            slideText = Dialog.Add(this, new TextBox { Name = "SlideText", Multiline = true, Height = 120 }, 180, 30, 328);
+            Dialog.Add(this, new Label { Text = "Image file:" }, 180, 160, 300);
+            imageFile = Dialog.Add(this, new TextBox { Name = "ImageFile" }, 180, 178, 247);
+            Dialog.AddButton(this, "BrowseImage", "Browse...", 433, 176, (s, e) => Browse(imageFile, "Images|*.jpg;*.jpeg;*.gif;*.png;*.bmp|All files|*.*"));
+            Dialog.Add(this, new Label { Text = "Sound file:" }, 180, 208, 300);
+            soundFile = Dialog.Add(this, new TextBox { Name = "SoundFile" }, 180, 226, 247);
+            Dialog.AddButton(this, "BrowseSound", "Browse...", 433, 224, (s, e) => Browse(soundFile, "Sounds|*.wav;*.amr;*.mid;*.mp3|All files|*.*"));
 
-            AcceptButton = DialogThread.AddButton(this, "OK", "OK", 271, 295, (s, e) => Finish());
-            DialogThread.AddButton(this, "Discard", "Discard", 352, 295, (s, e) => { done(new List<Slide>()); Close(); });
-            CancelButton = DialogThread.AddButton(this, "Cancel", "Cancel", 433, 295, (s, e) => Close());
+            AcceptButton = Dialog.AddButton(this, "OK", "OK", 271, 295, (s, e) => Finish());
+            Dialog.AddButton(this, "Discard", "Discard", 352, 295, (s, e) => { done(new List<Slide>()); Close(); });
+            CancelButton = Dialog.AddButton(this, "Cancel", "Cancel", 433, 295, (s, e) => Close());
 
             list.SelectedIndexChanged += (s, e) => ShowSlide();
             slideText.TextChanged += (s, e) => { if (!showing) work[list.SelectedIndex].Text = slideText.Text; };
@@ -402,12 +402,12 @@ namespace MMSSenderLib
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(342, 80);
 
-            status = DialogThread.Add(this, new Label { Name = "Status", Text = "Press Record to start recording." }, 12, 14, 318);
-            record = DialogThread.AddButton(this, "Record", "Record", 12, 44, (s, e) => Record());
-            stop = DialogThread.AddButton(this, "Stop", "Stop", 93, 44, (s, e) => Stop());
+            status = Dialog.Add(this, new Label { Name = "Status", Text = "Press Record to start recording." }, 12, 14, 318);
+            record = Dialog.AddButton(this, "Record", "Record", 12, 44, (s, e) => Record());
+            stop = Dialog.AddButton(this, "Stop", "Stop", 93, 44, (s, e) => Stop());
             stop.Enabled = false;
-            AcceptButton = DialogThread.AddButton(this, "OK", "OK", 174, 44, (s, e) => { Stop(); Close(); });
-            CancelButton = DialogThread.AddButton(this, "Cancel", "Cancel", 255, 44, (s, e) =>
+            AcceptButton = Dialog.AddButton(this, "OK", "OK", 174, 44, (s, e) => { Stop(); Close(); });
+            CancelButton = Dialog.AddButton(this, "Cancel", "Cancel", 255, 44, (s, e) =>
             {
                 if (recorded)
                     File.Delete(file);

@@ -65,75 +65,74 @@ namespace TeleMessage
 
     public class SharedDialogs
     {
-        internal static RegistryKey CurrentKey()
+        // A fresh key for every access: Mono's registry invalidates an open key when another
+        // handle to it is closed, so none is held while a dialog is up.
+        static string Get(string name, object def)
         {
-            return Registry.CurrentUser.CreateSubKey(@"Software\TeleMessage\Current");
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\TeleMessage\Current"))
+                return key.GetValue(name, def).ToString();
+        }
+
+        // null deletes the value.
+        internal static void Set(string name, object value)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\TeleMessage\Current"))
+                if (value == null)
+                    key.DeleteValue(name, false);
+                else
+                    key.SetValue(name, value);
         }
 
         // Shows the login dialog; OK stores "UserName" and "Password" and returns true.
         public bool ShowLogin(object owner)
         {
-            using (RegistryKey key = CurrentKey())
+            TextBox user = Field("UserName", Get("UserName", ""));
+            TextBox password = Field("Password", "");
+            password.UseSystemPasswordChar = true;
+            using (Form f = MakeDialog("Login", true, Caption("User name:"), user, Caption("Password:"), password))
             {
-                TextBox user = Field("UserName", key.GetValue("UserName", "").ToString());
-                TextBox password = Field("Password", "");
-                password.UseSystemPasswordChar = true;
-                using (Form f = MakeDialog("Login", true, Caption("User name:"), user, Caption("Password:"), password))
-                {
-                    if (f.ShowDialog(owner as IWin32Window) != DialogResult.OK)
-                        return false;
-                    key.SetValue("UserName", user.Text.Trim());
-                    key.SetValue("Password", password.Text);
-                    return true;
-                }
+                if (f.ShowDialog(owner as IWin32Window) != DialogResult.OK)
+                    return false;
+                Set("UserName", user.Text.Trim());
+                Set("Password", password.Text);
+                return true;
             }
         }
 
         public void ShowAbout(object owner)
         {
-            using (RegistryKey key = CurrentKey())
-            {
-                string user = key.GetValue("UserName", "").ToString();
-                string server = key.GetValue("Server", "").ToString();
-                using (Form f = MakeDialog("About", false,
-                    Caption("DalvoNix for Outlook"),
-                    Caption("Sends SMS, MMS, fax and voice messages from Outlook through the messaging gateway."),
-                    Caption("User: " + (user == "" ? "(none)" : user)),
-                    Caption("Gateway: " + (server == "" ? "as set in the ini file" : server))))
-                    f.ShowDialog(owner as IWin32Window);
-            }
+            string user = Get("UserName", ""), server = Get("Server", "");
+            using (Form f = MakeDialog("About", false,
+                Caption("DalvoNix for Outlook"),
+                Caption("Sends SMS, MMS, fax and voice messages from Outlook through the messaging gateway."),
+                Caption("User: " + (user == "" ? "(none)" : user)),
+                Caption("Gateway: " + (server == "" ? "as set in the ini file" : server))))
+                f.ShowDialog(owner as IWin32Window);
         }
 
         // Edits "Server" (host:port); an empty field removes it, so the ini's address is used.
         public void ShowConnectionSettings(object owner)
         {
-            using (RegistryKey key = CurrentKey())
+            TextBox server = Field("Server", Get("Server", ""));
+            using (Form f = MakeDialog("Connection Settings", true,
+                Caption("Gateway (host:port); leave empty to use the ini file's:"), server))
             {
-                TextBox server = Field("Server", key.GetValue("Server", "").ToString());
-                using (Form f = MakeDialog("Connection Settings", true,
-                    Caption("Gateway (host:port); leave empty to use the ini file's:"), server))
+                f.FormClosing += (s, e) =>
                 {
-                    f.FormClosing += (s, e) =>
+                    string value = server.Text.Trim();
+                    int colon = value.LastIndexOf(':');
+                    int port;
+                    if (f.DialogResult == DialogResult.OK && value != "" &&
+                        !(colon > 0 && int.TryParse(value.Substring(colon + 1), out port) && port > 0 && port < 65536))
                     {
-                        string value = server.Text.Trim();
-                        int colon = value.LastIndexOf(':');
-                        int port;
-                        if (f.DialogResult == DialogResult.OK && value != "" &&
-                            !(colon > 0 && int.TryParse(value.Substring(colon + 1), out port) && port > 0 && port < 65536))
-                        {
-                            MessageBox.Show(f, "Enter the gateway as host:port, for example 127.0.0.1:8765.", "Invalid address");
-                            e.Cancel = true;
-                            server.Focus();
-                            server.SelectAll();
-                        }
-                    };
-                    if (f.ShowDialog(owner as IWin32Window) != DialogResult.OK)
-                        return;
-                    if (server.Text.Trim() == "")
-                        key.DeleteValue("Server", false);
-                    else
-                        key.SetValue("Server", server.Text.Trim());
-                }
+                        MessageBox.Show(f, "Enter the gateway as host:port, for example 127.0.0.1:8765.", "Invalid address");
+                        e.Cancel = true;
+                        server.Focus();
+                        server.SelectAll();
+                    }
+                };
+                if (f.ShowDialog(owner as IWin32Window) == DialogResult.OK)
+                    Set("Server", server.Text.Trim() == "" ? null : server.Text.Trim());
             }
         }
 
@@ -141,9 +140,8 @@ namespace TeleMessage
         // "Don't show again" box. The add-in passes null for a and b; the owner handle is not used.
         public void ShowCheckBoxDlg(eWindowType type, bool bidi, object a, object b, int hwndOwner)
         {
-            using (RegistryKey key = CurrentKey())
-                if (Convert.ToInt32(key.GetValue("CheckBoxDlg_" + type, 1)) == 0)
-                    return;
+            if (Get("CheckBoxDlg_" + type, 1) == "0")
+                return;
 
             Label text = Caption(AlertText(type));
             CheckBox box = new CheckBox { Name = "DontShowAgain", Text = "Don't show this message again", AutoSize = true };
@@ -159,8 +157,7 @@ namespace TeleMessage
         // true = show the alert (1), false = don't show it again (0).
         public void SetCheckBoxDlgState(eWindowType type, bool state)
         {
-            using (RegistryKey key = CurrentKey())
-                key.SetValue("CheckBoxDlg_" + type, state ? 1 : 0);
+            Set("CheckBoxDlg_" + type, state ? 1 : 0);
         }
 
         // Edits the forward-MMS address; returns true when the user cancelled. valid is 1 when
@@ -242,8 +239,7 @@ namespace TeleMessage
     {
         public void LogOut()
         {
-            using (RegistryKey key = SharedDialogs.CurrentKey())
-                key.DeleteValue("Password", false);
+            SharedDialogs.Set("Password", null);
         }
     }
 }
