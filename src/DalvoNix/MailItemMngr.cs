@@ -872,6 +872,7 @@ namespace DalvoNix
             f.FormClosed += new System.Windows.Forms.FormClosedEventHandler(DelayDelivery_OnClosed);
             f.ShowDialog();
             f.Dispose();
+            Pressed = DelayDeliveryEnabled;
         }
         /// <summary>
         /// The toggle state shown on the ribbon always comes from DelayDeliveryEnabled.
