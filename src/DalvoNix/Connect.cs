@@ -163,10 +163,9 @@ namespace DalvoNix
                             LoggerClass.LoggerObj.info("Outlook 2007: \"Email Forwarding\" changed to OFF");
                             _EnableEmailForwarding = false;
                         }
-                        // Stores 1 for "now on" and 0 for "now off", the inverse of the pre-click
-                        // state, under the control's name. This is written even when CancelDefault
-                        // was set above.
-                        TM.Config.Cloud.set_RegInt(controlName, (int)(state ? 0 : 1));
+                        // Stores 1 for "now on" and 0 for "now off" (a cancelled click stays off),
+                        // under the control's name.
+                        TM.Config.Cloud.set_RegInt(controlName, (int)(state || CancelDefault ? 0 : 1));
                     }
                     break;
                 case CheckToggleWrapper.CONTROL_NAME_REMINDER:

@@ -112,9 +112,8 @@ namespace DalvoNix
                 _CheckForward = _mmmngr.GetToggleById(CheckToggleWrapper.CONTROL_NAME_EMAIL_FORWARDING);
                 _CheckReminder = _mmmngr.GetToggleById(CheckToggleWrapper.CONTROL_NAME_REMINDER);
                 _CheckReenableCostBtn = _mmmngr.GetToggleById("TMM.ReenableCostMessage");
-                // Forwarding and reminders that were on resume only once the gateway accepts the
-                // stored login; forwarding also needs a chosen folder, as ManageNotifyFolders asks.
-                if ((CheckForward || CheckReminder) && Globals.TryLogin() && CheckForward && GetFoldersNames().Count > 0)
+                // Forwarding and reminders that were on resume once the gateway accepts the login.
+                if ((CheckForward || CheckReminder) && Globals.TryLogin() && CheckForward)
                 {
                     _EnableEmailForwarding = true;
                     AddEventsToForwardedFolders();

@@ -98,10 +98,12 @@ namespace DalvoNix.Tests
         readonly Queue<Func<Form, bool>> answers = new Queue<Func<Form, bool>>();
         readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
 
-        /// <summary>Stored login user/password (null: none), the rest of the registry cleared.</summary>
-        public Host(string user = "demo", string password = "secret", string version = "16.0.0.0", Action<RegistryKey> registry = null)
+        /// <summary>Stored login user/password (null: none), the rest of the registry cleared
+        /// (kept when restarting: what the last Outlook session stored stays).</summary>
+        public Host(string user = "demo", string password = "secret", string version = "16.0.0.0", Action<RegistryKey> registry = null, bool restart = false)
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\TeleMessage", false);
+            if (!restart)
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\TeleMessage", false);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Key))
             {
                 key.SetValue("Server", Gateway.Server);
