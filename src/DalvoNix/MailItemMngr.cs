@@ -1518,11 +1518,9 @@ namespace DalvoNix
 
                 if (DelayDeliveryEnabled)
                 {
-                    // Converts the chosen local delivery time to UTC by shifting it by the
-                    // difference of the hour components. Example: UtcNow.Hour 10 and Now.Hour 12
-                    // give -2, so 14:00 local is scheduled as 12:00. The result is written back
+                    // Converts the chosen local delivery time to UTC. The result is written back
                     // into dtDeliverDateTime.
-                    this.dtDeliverDateTime = dtDeliverDateTime.AddHours(System.DateTime.UtcNow.Hour - System.DateTime.Now.Hour);
+                    this.dtDeliverDateTime = dtDeliverDateTime.ToUniversalTime();
                     senderObj.SetScheduleTime(dtDeliverDateTime);
                 }
 

@@ -223,6 +223,8 @@ namespace DalvoNix.Tests
             Array custom = new object[0];
             try
             {
+                while (App.ActiveInspector() != null)
+                    ((Outlook.InspectorClass)App.ActiveInspector()).Close(Outlook.OlInspectorClose.olDiscard);
                 App.ActiveExplorer().Close();
                 AddIn.OnBeginShutdown(ref custom);
                 AddIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
