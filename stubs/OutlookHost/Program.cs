@@ -168,12 +168,17 @@ namespace OutlookHost
         {
             int number = Interlocked.Increment(ref posted);
             ready.Reset();
-            mainForm.BeginInvoke(new Action(() =>
+            // A dialog is answered on its own thread: the add-in's MMS composer and recorder have
+            // one, and the add-in's thread waits for them without going idle.
+            Control target = mainForm;
+            if (new[] { "dialog", "type", "check", "push" }.Contains(command.Split(' ')[0].ToLowerInvariant()))
+                target = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mainForm) ?? mainForm;
+            target.BeginInvoke(new Action(() =>
             {
                 started = number;
                 Execute(command, () => Run(command));
             }));
-            ready.WaitOne();
+            ready.WaitOne(3000);
         }
 
         // Echoes the command, runs it and ends with "ok" or "error: ...".
