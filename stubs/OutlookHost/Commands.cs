@@ -1,4 +1,4 @@
-// Stand-in for the Outlook program: the typed commands (the grammar is in COMMANDS.md).
+// Stand-in for the Outlook program: the typed commands (the grammar is in the README).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -125,7 +125,7 @@ namespace OutlookHost
                     mainForm.BeginInvoke(new Action(Exit));
                     break;
                 default:
-                    throw new ArgumentException("unknown command \"" + name + "\" (see COMMANDS.md)");
+                    throw new ArgumentException("unknown command \"" + name + "\" (see the README)");
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Outlook program: loads the DalvoNix add-in, opens a small main window and runs
-// the commands typed on standard input against the in-memory host (see COMMANDS.md).
+// the commands typed on standard input against the in-memory host (see the README).
 using System;
 using System.IO;
 using System.Linq;
