@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using System.Net;
 using System.Xml;
 using TM.LoggerClass;
 
@@ -344,7 +345,18 @@ namespace TM.Config
         private static XmlDocument GetXml(string url, string user, string password)
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(AccountUrl(url, user, password));
+            WebRequest request = WebRequest.Create(AccountUrl(url, user, password));
+            try
+            {
+                using (WebResponse response = request.GetResponse())
+                    doc.Load(response.GetResponseStream());
+            }
+            finally
+            {
+                // The settings thread is aborted when its compose window closes; this frees the
+                // connection it was using, which would otherwise hold up the next requests.
+                request.Abort();
+            }
             return doc;
         }
 

@@ -276,5 +276,21 @@ namespace DalvoNix.Tests
                 Assert.Equal(3, DefaultResolveDevice());
             }
         }
+
+        [Fact]
+        public void ComposeWindowsClosedWhileFetchingSettingsLeaveTheGatewayReachable()
+        {
+            using (Host host = new Host())
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    MailItem mail = (MailItem)host.App.CreateItem(OlItemType.olMailItem);
+                    mail.Display(false);
+                    ((InspectorClass)mail.GetInspector).Close(OlInspectorClose.olDiscard);
+                }
+                TM.Config.Globals.UserInternetSettings.GetUserSettingsFromServer();
+                Assert.Equal("Success", TM.Config.Globals.UserInternetSettings.Error);
+            }
+        }
     }
 }

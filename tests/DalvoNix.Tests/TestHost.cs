@@ -28,19 +28,21 @@ namespace DalvoNix.Tests
 
         static Gateway()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
             Server = "127.0.0.1:" + port;
             MethodInfo main = Assembly.Load("GatewayServer").GetType("GatewayServer.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             string accounts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt");
             new Thread(() => main.Invoke(null, new object[] { new[] { port.ToString(), accounts, Log } })) { IsBackground = true }.Start();
             for (int i = 0; i < 50; i++)
             {
-                try { new WebClient().DownloadString("http://" + Server + "/login"); break; }
-                catch (WebException ex) when (ex.Response == null) { Thread.Sleep(100); }
-                catch (WebException) { break; }
+                HttpWebRequest probe = (HttpWebRequest)WebRequest.Create("http://" + Server + "/login");
+                probe.Timeout = 2000;
+                probe.KeepAlive = false;
+                try { probe.GetResponse().Close(); break; }
+                catch (WebException) { Thread.Sleep(100); }
             }
         }
 
