@@ -35,7 +35,8 @@ namespace DalvoNix.Tests
             Server = "127.0.0.1:" + port;
             MethodInfo main = Assembly.Load("GatewayServer").GetType("GatewayServer.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             string accounts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt");
-            new Thread(() => main.Invoke(null, new object[] { new[] { port.ToString(), accounts, Log } })) { IsBackground = true }.Start();
+            string[] args = { port.ToString(), accounts, Log };
+            new Thread(() => main.Invoke(null, new object[] { args })) { IsBackground = true }.Start();
             for (int i = 0; i < 50; i++)
             {
                 HttpWebRequest probe = (HttpWebRequest)WebRequest.Create("http://" + Server + "/login");
