@@ -31,7 +31,10 @@ namespace TM.LoggerClass
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
-                    File.AppendAllText(LogFile, line);
+                    // Shared for writing: a worker thread aborted while it writes (the compose
+                    // window's threads are) must not lock the log for everybody else.
+                    using (StreamWriter w = new StreamWriter(new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                        w.Write(line);
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }

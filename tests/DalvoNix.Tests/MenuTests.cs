@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
 using Xunit;
 using Office = Microsoft.Office.Core;
@@ -101,6 +104,18 @@ namespace DalvoNix.Tests
                 Assert.Null(host.Control("TMT.Outlook.Bulk_MMS"));
                 Assert.NotNull(host.Control("TMT.Outlook.Bulk_SMS"));
             }
+        }
+
+        [Fact]
+        public void ShutdownRemovesComposeTempFolders()
+        {
+            string mms = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Telemessage", "MMS");
+            using (Host host = new Host())
+            {
+                ((MailItem)host.App.CreateItem(OlItemType.olMailItem)).Display(false);
+                Assert.NotEmpty(Directory.GetDirectories(mms));
+            }
+            Assert.Empty(Directory.GetDirectories(mms));
         }
 
         [Fact]

@@ -50,8 +50,7 @@ namespace DalvoNix.Tests
         /// <summary>The gateway's log blocks written since the given length.</summary>
         public static string LogSince(long length)
         {
-            string text = File.ReadAllText(Log);
-            return text.Substring((int)Math.Min(length, text.Length));
+            return Files.ReadFrom(Log, length);
         }
 
         public static long LogLength { get { return new FileInfo(Log).Length; } }
@@ -68,7 +67,17 @@ namespace DalvoNix.Tests
 
         public static string LogSince(long length)
         {
-            return File.ReadAllText(AddInLog).Substring((int)length);
+            return ReadFrom(AddInLog, length);
+        }
+
+        /// <summary>A log's text from a byte position on, read while it may be written.</summary>
+        public static string ReadFrom(string path, long length)
+        {
+            using (FileStream log = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                log.Seek(length, SeekOrigin.Begin);
+                return new StreamReader(log).ReadToEnd();
+            }
         }
 
         /// <summary>Puts key=value first in the section of the Outlook ini until disposed.</summary>
