@@ -63,33 +63,60 @@ namespace TM.Config
         #region registry
         public static string get_RegString(string name, string def)
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(_TMRegCur))
+            return Uninterrupted(() =>
             {
-                object value = key == null ? null : key.GetValue(name);
-                return value == null ? def : value.ToString();
-            }
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(_TMRegCur))
+                {
+                    object value = key == null ? null : key.GetValue(name);
+                    return value == null ? def : value.ToString();
+                }
+            });
         }
 
         public static void set_RegString(string name, string value, string root = _TMRegCur)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(root))
-                key.SetValue(name, value, RegistryValueKind.String);
+            Uninterrupted(() =>
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(root))
+                    key.SetValue(name, value, RegistryValueKind.String);
+                return true;
+            });
         }
 
         public static int get_RegInt(string name, int def, string root)
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(root))
+            return Uninterrupted(() =>
             {
-                object value = key == null ? null : key.GetValue(name);
-                int result;
-                return value != null && int.TryParse(value.ToString(), out result) ? result : def;
-            }
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(root))
+                {
+                    object value = key == null ? null : key.GetValue(name);
+                    int result;
+                    return value != null && int.TryParse(value.ToString(), out result) ? result : def;
+                }
+            });
         }
 
         public static void set_RegInt(string name, int value, string root = _TMRegCur)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(root))
-                key.SetValue(name, value, RegistryValueKind.DWord);
+            Uninterrupted(() =>
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(root))
+                    key.SetValue(name, value, RegistryValueKind.DWord);
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// A compose window's worker threads are aborted when it closes. Run in a finally block, a
+        /// registry access finishes before the abort takes effect; cut in half it can leave the
+        /// registry's file locked (Mono keeps the registry in files).
+        /// </summary>
+        private static T Uninterrupted<T>(Func<T> access)
+        {
+            T result = default(T);
+            try { }
+            finally { result = access(); }
+            return result;
         }
         #endregion
 
