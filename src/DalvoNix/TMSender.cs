@@ -149,7 +149,12 @@ namespace DalvoNix
 
         void _senderObj_Completed(IWebTransactionFromDotNet sender)
         {
-            ProcessResponse(sender.Response);
+            HandleResponse(sender.Response);
+        }
+
+        private void HandleResponse(string Response)
+        {
+            ProcessResponse(Response);
             // LastError holds the accumulated server descriptions that SearchForErrors recorded.
             if (!Sent && ShowGUIOnError)
                 MessageBox.Show("Error sending SMS message.\nDetails:\n" + LastError);
@@ -398,9 +403,10 @@ namespace DalvoNix
                 {
                     XMLMessage.SilentMode = 1;
                     XMLMessage.SendWithProgressDlg();
-                    // The reply is parsed right away so that Response and its MessageID are ready
-                    // for the security attachment.
-                    ProcessResponse(XMLMessage.Responce);
+                    // The reply is handled right away, as the transaction's Completed would, so
+                    // that a refusal is shown and Response and its MessageID are ready for the
+                    // security attachment.
+                    HandleResponse(XMLMessage.Responce);
                 }
                 else
                 {
@@ -427,16 +433,19 @@ namespace DalvoNix
             
             SendSMTP();
             // Recipients.Count is checked after SendSMTP. When the mail has no recipients left, it
-            // is counted as sent, and both the item and the newest item in Deleted Items are
-            // deleted.
+            // is counted as handled. If the gateway accepted it, both the item and the newest item
+            // in Deleted Items are deleted; a refused one stays unsent.
             if (MailItem.Recipients.Count == 0)
             {
+                if (Sent)
+                {
+                    OutLook.MAPIFolder oDeletedItemsFolder = MailItem.Application.Session.GetDefaultFolder(
+                        OutLook.OlDefaultFolders.olFolderDeletedItems);
+                    MailItem.Delete();
+                    OutLook.MailItem itemLast = oDeletedItemsFolder.Items.GetLast() as OutLook.MailItem;
+                    itemLast.Delete();
+                }
                 Sent = true;
-                OutLook.MAPIFolder oDeletedItemsFolder = MailItem.Application.Session.GetDefaultFolder(
-                    OutLook.OlDefaultFolders.olFolderDeletedItems);
-                MailItem.Delete();
-                OutLook.MailItem itemLast = oDeletedItemsFolder.Items.GetLast() as OutLook.MailItem;
-                itemLast.Delete();
             }
             else
                 Sent = false;

@@ -101,14 +101,18 @@ namespace DalvoNix.Tests
         }
 
         [Fact]
-        public void GatewayRefusalIsLogged()
+        public void GatewayRefusalIsShownAndMailStaysUnsent()
         {
-            using (Host host = new Host("broke").Press("Yes"))
+            using (Files.Ini("TeleMessage", "SMTPDisabled", "1", "DalvoNix.ini"))
+            using (Host host = new Host("broke").Press("Yes").Press("OK"))
             {
                 MailItem mail = NewMail(host, "Credit", "SMS-15550000001@sms.example.net");
                 long log = Files.LogLength;
                 ((_MailItem)mail).Send();
                 Assert.Contains("STATUS_NOT_ENOUGH_CREDIT", Files.LogSince(log));
+                Assert.Contains("Not enough credit", host.Shown.Last());
+                Assert.False(mail.Sent);
+                Assert.Same(host.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderDrafts), mail.Parent);
             }
         }
 

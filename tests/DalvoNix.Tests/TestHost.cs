@@ -80,10 +80,10 @@ namespace DalvoNix.Tests
             }
         }
 
-        /// <summary>Puts key=value first in the section of the Outlook ini until disposed.</summary>
-        public static IDisposable Ini(string section, string key, string value)
+        /// <summary>Puts key=value first in the section of the Outlook (or another) ini until disposed.</summary>
+        public static IDisposable Ini(string section, string key, string value, string file = "DalvoNixOutlook.ini")
         {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoNixOutlook.ini");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             string original = File.ReadAllText(path);
             File.WriteAllText(path, original.Replace("[" + section + "]", "[" + section + "]\n" + key + "=" + value));
             return new Restore(() => File.WriteAllText(path, original));
