@@ -215,8 +215,8 @@ namespace DalvoNix
                                         CommandButton.Style = Office.MsoButtonStyle.msoButtonIconAndCaption;
                                         IPictureDisp image, imageMask;
                                         image = MenuToolbalMNGR.GetPic(image_mso, out imageMask);
-                                        // A 64-bit process gets no 32-bit bitmap handle (Handle
-                                        // is 0), so the button keeps its default face there.
+                                        // The picture stand-in here has no bitmap handle (Handle
+                                        // is 0), so the button keeps its default face.
                                         if (image.Handle != 0)
                                         {
                                             Image img = Image.FromHbitmap(new System.IntPtr(image.Handle));
@@ -304,7 +304,6 @@ namespace DalvoNix
             System.Reflection.MethodInfo handler = GetType().GetMethod(Action);
             btn.Click += delegate(Office.CommandBarButton Ctrl, ref bool CancelDefault)
             {
-                TM.LoggerClass.LoggerObj.user("Outlook 2003: user clicked on the \"" + Ctrl.Caption + "\" toolbar button");
                 // A toggle's handler also takes its new pressed state.
                 try { handler.Invoke(this, handler.GetParameters().Length == 1 ? new object[] { null } : new object[] { null, !DelayDeliveryEnabled }); }
                 catch (Exception ex) { TM.LoggerClass.LoggerObj.error(ex); }
@@ -846,8 +845,7 @@ namespace DalvoNix
         public void OnRibbonTreatNumbersAsChange(Office.IRibbonControl RibbonControl, string text) { TM.LoggerClass.LoggerObj.user("Outlook 2007: user set the \"Treat Numbers As\" combo box to \"" + text + "\""); TreatNumbersAsChange(text); }
         public void OnRibbonCharactersCounterButton(Office.IRibbonControl RibbonControl) { UpdateCharCountOnRibbon(); }
         /// <summary>
-        /// Does nothing while the composer, multimedia form or recorder is open. Pressing it on
-        /// asks for the time; pressing it off clears the schedule.
+        /// Does nothing while the composer, multimedia form or recorder is open.
         /// </summary>
         public void OnRibbonDelayDeliveryToggle(Office.IRibbonControl RibbonControl, bool Pressed)
         {
@@ -861,13 +859,6 @@ namespace DalvoNix
             if (RecorderDialog != null && RecorderDialog.IsOpen() == 1)
                 return;
 
-            if (!Pressed)
-            {
-                TM.LoggerClass.LoggerObj.user("Outlook 2007: user turned delayed delivery off");
-                DelayDeliveryEnabled = false;
-                dtDeliverDateTime = DateTime.MinValue;
-                return;
-            }
             DelayDeliveryForm f = new DelayDeliveryForm(this);
             f.FormClosed += new System.Windows.Forms.FormClosedEventHandler(DelayDelivery_OnClosed);
             f.ShowDialog();

@@ -316,11 +316,9 @@ namespace MMSSenderLib
             Dialog.Add(this, new Label { Text = "Text:" }, 180, 12, 300);
             slideText = Dialog.Add(this, new TextBox { Name = "SlideText", Multiline = true, Height = 120 }, 180, 30, 328);
             Dialog.Add(this, new Label { Text = "Image file:" }, 180, 160, 300);
-            imageFile = Dialog.Add(this, new TextBox { Name = "ImageFile" }, 180, 178, 247);
-            Dialog.AddButton(this, "BrowseImage", "Browse...", 433, 176, (s, e) => Browse(imageFile, "Images|*.jpg;*.jpeg;*.gif;*.png;*.bmp|All files|*.*"));
+            imageFile = Dialog.Add(this, new TextBox { Name = "ImageFile" }, 180, 178, 328);
             Dialog.Add(this, new Label { Text = "Sound file:" }, 180, 208, 300);
-            soundFile = Dialog.Add(this, new TextBox { Name = "SoundFile" }, 180, 226, 247);
-            Dialog.AddButton(this, "BrowseSound", "Browse...", 433, 224, (s, e) => Browse(soundFile, "Sounds|*.wav;*.amr;*.mid;*.mp3|All files|*.*"));
+            soundFile = Dialog.Add(this, new TextBox { Name = "SoundFile" }, 180, 226, 328);
 
             AcceptButton = Dialog.AddButton(this, "OK", "OK", 271, 295, (s, e) => Finish());
             Dialog.AddButton(this, "Discard", "Discard", 352, 295, (s, e) => { done(new List<Slide>()); Close(); });
@@ -360,13 +358,6 @@ namespace MMSSenderLib
             int i = list.SelectedIndex;
             work.RemoveAt(i);
             Fill(i);
-        }
-
-        void Browse(TextBox box, string filter)
-        {
-            using (OpenFileDialog d = new OpenFileDialog { Filter = filter })
-                if (box.Enabled && d.ShowDialog(this) == DialogResult.OK)
-                    box.Text = d.FileName;
         }
 
         // Keeps the slides that have something on them, once every named file exists.

@@ -1,6 +1,6 @@
 // Replacement of the gateway vendor's PICLOADERCOMLib COM library: loads the toolbar and
 // ribbon images named by a tag from the add-in's image folder and hands them back as
-// stdole.IPictureDisp. Tags: "ico:name" -> name.ico; "bmp:name", "res:name", "reg:name" -> name.bmp.
+// stdole.IPictureDisp. Tags: "ico:name" -> name.ico.
 using System;
 using System.Drawing;
 using System.IO;
@@ -64,13 +64,6 @@ namespace PICLOADERCOMLib
                     using (Icon icon = new Icon(file + ".ico"))
                         bitmap = icon.ToBitmap();
                     Type = EPictureType.ICONFILEIMAGE;
-                    break;
-                case "bmp":
-                case "res":
-                case "reg":
-                    using (Bitmap b = new Bitmap(file + ".bmp"))
-                        bitmap = new Bitmap(b);
-                    Type = EPictureType.REGIMAGE;
                     break;
                 default:
                     throw new ArgumentException("Unknown image tag: " + name);

@@ -177,15 +177,9 @@ namespace TeleMessage
 
         static string AlertText(eWindowType type)
         {
-            switch (type)
-            {
-                case eWindowType.falert_check:
-                    return "Email forwarding is on: new mail in the folders you choose is forwarded to your phone. Each forwarded message is charged to your account.";
-                case eWindowType.note_check:
-                    return "Calendar reminders are on: your Outlook reminders are sent to your phone. Each reminder is charged to your account.";
-                default:
-                    return "Messages you send through the gateway are charged to your account.";
-            }
+            return type == eWindowType.falert_check
+                ? "Email forwarding is on: new mail in the folders you choose is forwarded to your phone. Each forwarded message is charged to your account."
+                : "Calendar reminders are on: your Outlook reminders are sent to your phone. Each reminder is charged to your account.";
         }
 
         static Label Caption(string text)

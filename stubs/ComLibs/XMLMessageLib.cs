@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Windows.Forms;
 using System.Xml;
 
 namespace XMLMessageLib
@@ -169,31 +168,14 @@ namespace XMLMessageLib
         }
 
         // Posts the prepared request (UTF-8) to URLPost and keeps the gateway's answer in
-        // Responce. A transport failure throws. Unless SilentMode is 1 a small window shows
-        // while posting.
+        // Responce. A transport failure throws.
         public void SendWithProgressDlg()
         {
-            Form progress = null;
-            if (SilentMode != 1)
+            using (WebClient client = new WebClient())
             {
-                progress = new Form { Text = "Sending message", Width = 280, Height = 90, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen };
-                progress.Controls.Add(new Label { Text = "Sending message to " + URLPost, Dock = DockStyle.Fill });
-                progress.Show();
-                progress.Refresh();
-            }
-            try
-            {
-                using (WebClient client = new WebClient())
-                {
-                    client.Encoding = Encoding.UTF8;
-                    client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
-                    Responce = client.UploadString(URLPost, request);
-                }
-            }
-            finally
-            {
-                if (progress != null)
-                    progress.Close();
+                client.Encoding = Encoding.UTF8;
+                client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+                Responce = client.UploadString(URLPost, request);
             }
         }
     }

@@ -280,8 +280,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal Folders(MAPIFolder owner) { this.owner = owner; }
 
-        public int Count { get { return list.Count; } }
-
         /// <summary>
         /// The sub-folder of this name; throws when there is none.
         /// </summary>

@@ -10,11 +10,10 @@ using System.Windows.Forms;
 using Extensibility;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
-// Application.ProductVersion, which the add-in reads as the host's version, comes from these and
-// is fixed at build time; --version only changes Outlook's Application.Version.
-[assembly: AssemblyTitle("OutlookHost")]
+// Application.ProductVersion, which the add-in reads as the host's version, comes from the
+// informational version and is fixed at build time; --version only changes Outlook's
+// Application.Version.
 [assembly: AssemblyVersion("16.0.0.0")]
-[assembly: AssemblyFileVersion("16.0.0.0")]
 [assembly: AssemblyInformationalVersion("16.0.0.0")]
 
 namespace OutlookHost

@@ -1,7 +1,8 @@
 /* Stands in for the gateway vendor's TMAddressBook32.dll (its MAPI address-book provider).
-   MapiInstallProvider returns 0: the provider counts as installed. */
+   There is no MAPI provider here, so MapiInstallProvider fails: it returns 0x80004005 (E_FAIL).
+   The add-in only logs the value. */
 
 int MapiInstallProvider(void)
 {
-    return 0;
+    return (int)0x80004005;
 }
