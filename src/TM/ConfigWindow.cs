@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using TM.Config;
 using TM.LoggerClass;
@@ -28,15 +29,23 @@ namespace TM.GUI
 
         /// <summary>
         /// The page URL is the client ini's ConfigWindowUrl with {0} = the page type, plus the
-        /// account as query parameters. A browser that cannot be started is logged.
+        /// account as query parameters. Where the shell cannot open it on Unix (Mono), the
+        /// desktop's opener, xdg-open, is handed the URL. A browser that cannot be started is logged.
         /// </summary>
         public static void ShowConfigWindow(ConfigWindowTypes type, string userName, string password)
         {
             string url = Globals.AccountUrl(string.Format(Cloud.GatewayUrl("ConfigWindowUrl"), type), userName, password);
-            LoggerObj.info("Opening the account page " + url);
+            LoggerObj.info("Opening the account page " + type + " for " + userName);
             try
             {
-                Process.Start(url);
+                try
+                {
+                    Process.Start(url);
+                }
+                catch (Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false });
+                }
             }
             catch (Exception ex)
             {

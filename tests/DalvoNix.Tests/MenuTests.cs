@@ -34,18 +34,29 @@ namespace DalvoNix.Tests
             }
         }
 
+        /// <summary>The page goes to the web browser: BROWSER, which xdg-open runs, records the URL.</summary>
         [Theory]
-        [InlineData("TMM.AccountUsage", "page/Usage?user=demo")]
-        [InlineData("TMT.MMBOX", "page/MMBox?user=demo")]
-        [InlineData("TMM.ForgotYourPassword", "page/Forgot_your_password?user=")]
-        public void AccountPagesOpenTheirUrl(string id, string url)
+        [InlineData("TMM.AccountUsage", "demo", "Usage?user=demo&password=secret")]
+        [InlineData("TMM.Help", null, "Help?user=&password=")]
+        public void AccountPagesOpenInTheBrowser(string id, string user, string page)
         {
-            using (Host host = new Host(user: id == "TMM.ForgotYourPassword" ? null : "demo"))
+            string browser = Path.GetTempFileName(), received = browser + ".url";
+            File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > " + received + "\n");
+            Environment.SetEnvironmentVariable("BROWSER", browser);
+            try
             {
-                long log = Files.LogLength;
-                host.Click(id);
-                Assert.Contains(url, Files.LogSince(log));
-                Assert.Empty(host.Shown);
+                System.Diagnostics.Process.Start("chmod", "+x " + browser).WaitForExit();
+                using (Host host = new Host(user, user == null ? null : "secret"))
+                {
+                    host.Click(id);
+                    Assert.True(ComposeTests.Until(() => File.Exists(received) && new FileInfo(received).Length > 0));
+                    Assert.Equal("http://" + Gateway.Server + "/page/" + page, File.ReadAllText(received).Trim());
+                    Assert.Empty(host.Shown);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BROWSER", null);
             }
         }
 
