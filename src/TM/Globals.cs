@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Windows.Forms;
 using System.Net;
 using System.Xml;
@@ -208,7 +210,8 @@ namespace TM.Config
             }
 
             /// <summary>
-            /// The address MMS copies go to. The first read fetches the account's settings.
+            /// The address MMS copies go to. The first read fetches the account's settings; setting
+            /// it saves it to them.
             /// </summary>
             public static string FwMmsToAddress
             {
@@ -218,14 +221,21 @@ namespace TM.Config
                         GetUserSettingsFromServer();
                     return _fwMmsToAddress ?? "";
                 }
-                set { _fwMmsToAddress = value; }
+                set
+                {
+                    _fwMmsToAddress = value;
+                    GetUserSettingsFromServer("fw_mms_to=" + Uri.EscapeDataString(value));
+                }
             }
 
-            public static void GetUserSettingsFromServer()
+            /// <summary>
+            /// Fetches the account's settings; with form fields, posts them to be saved first.
+            /// </summary>
+            public static void GetUserSettingsFromServer(string save = null)
             {
                 try
                 {
-                    XmlDocument doc = GetXml(Cloud.GatewayUrl("UserSettingsUrl"), GeneralSettings.UserName, GeneralSettings.Password);
+                    XmlDocument doc = GetXml(Cloud.GatewayUrl("UserSettingsUrl"), GeneralSettings.UserName, GeneralSettings.Password, save);
                     ErrorDescription = NodeText(doc, "ERROR_DESCRIPTION");
                     Error = NodeText(doc, "ERROR");
                     if (Error != "Success")
@@ -342,12 +352,20 @@ namespace TM.Config
             return url + "?user=" + Uri.EscapeDataString(user ?? "") + "&password=" + Uri.EscapeDataString(password ?? "");
         }
 
-        private static XmlDocument GetXml(string url, string user, string password)
+        private static XmlDocument GetXml(string url, string user, string password, string form = null)
         {
             XmlDocument doc = new XmlDocument();
             WebRequest request = WebRequest.Create(AccountUrl(url, user, password));
             try
             {
+                if (form != null)
+                {
+                    byte[] body = Encoding.UTF8.GetBytes(form);
+                    request.Method = "POST";
+                    request.ContentType = "application/x-www-form-urlencoded";
+                    using (Stream stream = request.GetRequestStream())
+                        stream.Write(body, 0, body.Length);
+                }
                 using (WebResponse response = request.GetResponse())
                     doc.Load(response.GetResponseStream());
             }

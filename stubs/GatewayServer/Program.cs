@@ -1,7 +1,7 @@
 // Stand-in of the messaging gateway: the XML message service (POST /xmlmessage), the sign-in
-// service (GET /login), the account settings (GET /settings) and the account pages
-// (GET /page/<type>), over HTTP on 127.0.0.1. Accounts come from a plain accounts file;
-// accepted messages are appended to a message log file.
+// service (GET /login), the account settings (GET /settings, POST to save the copy-to address)
+// and the account pages (GET /page/<type>), over HTTP on 127.0.0.1. Accounts come from a plain
+// accounts file (changes last for the run); accepted messages are appended to a message log file.
 // Start: mono GatewayServer.exe <port> <accountsFile> <messageLogFile>
 using System;
 using System.Collections.Generic;
@@ -111,6 +111,12 @@ namespace GatewayServer
             }
             else if (path == "/settings")
             {
+                // A POST saves the account's copy-to address, the form field fw_mms_to.
+                if (req.HttpMethod == "POST" && Check(user, password, out acc) == 100)
+                    using (StreamReader r = new StreamReader(req.InputStream, Encoding.UTF8))
+                        foreach (string field in r.ReadToEnd().Split('&'))
+                            if (field.StartsWith("fw_mms_to="))
+                                acc.FwMmsTo = WebUtility.UrlDecode(field.Substring("fw_mms_to=".Length));
                 answer = Settings(user, password);
             }
             else if (path.StartsWith("/page/") && Pages.ContainsKey(path.Substring(6)))

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using TM.Config;
 using Xunit;
 
@@ -153,16 +155,18 @@ namespace DalvoNix.Tests
             }
         }
 
+        /// <summary>The address is saved to the account: the gateway's /settings returns it.</summary>
         [Fact]
-        public void EmailReplyStoresTheForwardAddressAndClearsItWhenOff()
+        public void EmailReplySavesTheAddressToTheAccountAndClearsItWhenOff()
         {
-            using (Host host = new Host(password: null).Login("demo", "secret").Then(Email("me@example.org", "OK")))
+            Func<string> saved = () => XElement.Parse(new WebClient().DownloadString("http://" + Gateway.Server + "/settings?user=broke&password=secret")).Element("FW_MMS_TO").Value;
+            using (Host host = new Host(password: null).Login("broke", "secret").Then(Email("me@example.org", "OK")))
             {
                 Assert.True(Globals.TryLogin()); // signed in earlier in the session
                 host.Click(Reply);
-                Assert.Equal("me@example.org", Globals.UserInternetSettings.FwMmsToAddress);
+                Assert.Equal("me@example.org", saved());
                 host.Click(Reply);
-                Assert.Equal("", Globals.UserInternetSettings.FwMmsToAddress);
+                Assert.Equal("", saved());
                 Assert.Equal(0, Host.RegInt(Reply));
                 Assert.Equal(new[] { "Login", "Email" }, host.Shown);
             }
