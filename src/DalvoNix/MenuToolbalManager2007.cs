@@ -29,17 +29,17 @@ namespace DalvoNix
         static StringBuilder __sbT = null;
 
         /// <summary>
-        /// Shared by every manager instance: disposing any one instance clears and deletes the
-        /// controls that all instances created.
+        /// Shared by every manager instance; disposing one instance removes only the entries of
+        /// the controls that it created.
         /// </summary>
         static SortedList<string, office.CommandBarControl> _mapCtrls = new SortedList<string, office.CommandBarControl>();
         /// <summary>
-        /// Holds every control made through AddControlByXml, in creation order, so Dispose can
-        /// delete them newest first.
+        /// Holds every control this manager made through AddControlByXml, in creation order, so
+        /// Dispose can delete them newest first.
         /// </summary>
-        static List<office.CommandBarControl> _listCreated = new List<office.CommandBarControl>();
-        static List<office.CommandBarPopup> _rootMenuBars = new List<office.CommandBarPopup>();
-        static List<office.CommandBar> _rootToolBars = new List<office.CommandBar>();
+        List<office.CommandBarControl> _listCreated = new List<office.CommandBarControl>();
+        List<office.CommandBarPopup> _rootMenuBars = new List<office.CommandBarPopup>();
+        List<office.CommandBar> _rootToolBars = new List<office.CommandBar>();
         SortedList<string, CheckToggleWrapper> _Toggles = new SortedList<string, CheckToggleWrapper>();
 
         outl.Explorer myExplorerObj;
@@ -111,9 +111,10 @@ namespace DalvoNix
         void Explorer_close()
         {
 
-            // Reads _rootToolBars[0], so at least one toolbar must have been created. The settings
-            // are saved before Dispose because Dispose deletes the bar.
-            this.SaveCommandBarSettings(_rootToolBars[0]);
+            // The first toolbar's settings, when one was created, are saved before Dispose because
+            // Dispose deletes the bar.
+            if (_rootToolBars.Count > 0)
+                this.SaveCommandBarSettings(_rootToolBars[0]);
             this.Dispose();
         }
 
@@ -268,9 +269,9 @@ namespace DalvoNix
             System.Xml.XmlNodeList lst = null;
             try
             {
-                // Only item children that pass the label filter are added. Items are added in
+                // Only item children with a non-blank label are added. Items are added in
                 // document order.
-                lst = node.SelectNodes("item[@label > ' ']");
+                lst = node.SelectNodes("item[normalize-space(@label) != '']");
 
                 int indx = -1;
                 // Counts from 1 because CommandBarComboBox.ListIndex is 1-based. If several items
@@ -411,7 +412,7 @@ namespace DalvoNix
                 // bar stays off this list, and Explorer_close and Dispose will not see it.
                 _rootToolBars.Add(newCommandBar);
             }//try
-            catch (Exception) { }
+            catch (Exception ex) { LoggerClass.LoggerObj.error(ex); }
         }//
 
         private void AddMenu(XmlNode node)
@@ -481,7 +482,12 @@ namespace DalvoNix
                 _rootMenuBars.Add(newMenu);
 
             }//try
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // A menu whose children failed stays hidden, and is still deleted by Dispose.
+                LoggerClass.LoggerObj.error(ex);
+                _rootMenuBars.Add(newMenu);
+            }
         }
 
         internal office.CommandBarControl AddControlByXml(office.CommandBar commandBar, office.MsoControlType msoType, XmlNode node)
@@ -789,7 +795,7 @@ namespace DalvoNix
             return _mapCtrls[IdTag];
         }
 
-        static void Add2List(object obj)
+        void Add2List(object obj)
         {
             office.CommandBarControl cntrl = obj as office.CommandBarControl;
             if (cntrl != null)
@@ -847,7 +853,8 @@ namespace DalvoNix
             // Makes Dispose idempotent; a second call does nothing.
             if (_disposed) return;
             _disposed = true;
-            _mapCtrls.Clear();
+            foreach (office.CommandBarControl cntrl in _listCreated)
+                _mapCtrls.Remove(cntrl.Tag);
             try
             {
                 // Everything is hidden first, then deleted. A failure while deleting one item

@@ -129,6 +129,22 @@ namespace DalvoNix.Tests
             Assert.Empty(Directory.GetDirectories(mms));
         }
 
+        /// <summary>Each main window keeps its own menu and toolbar.</summary>
+        [Fact]
+        public void ClosingASecondWindowRemovesOnlyItsOwnMenuAndToolbar()
+        {
+            using (Host host = new Host())
+            {
+                Explorer second = host.App.OpenExplorer();
+                Func<bool> secondHasMenu = () => second.CommandBars.ActiveMenuBar.Controls.Cast<Office.CommandBarControl>().Any(c => c.Tag == "TMM.GarraVo");
+                Assert.True(secondHasMenu());
+                second.Close();
+                Assert.False(secondHasMenu());
+                Assert.NotNull(host.Control("TMM.About"));
+                Assert.NotNull(host.Control("TMT.Outlook.Send_SMS"));
+            }
+        }
+
         [Fact]
         public void ToolbarPlacementSurvivesRestart()
         {
