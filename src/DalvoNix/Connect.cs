@@ -1335,7 +1335,7 @@ namespace DalvoNix
                     }
                     break;
                 case System.PlatformID.Win32Windows:
-                    switch (os_info.Version.Major)
+                    switch (os_info.Version.Minor)
                     {
                         case 0:
                             operatingSystemName = "Windows 95";

@@ -206,13 +206,12 @@ namespace DalvoNix
 
             try
             {
-                FileStream fs = File.OpenRead(SMILFile.FullName);
+                using (FileStream fs = File.OpenRead(SMILFile.FullName))
+                {
+                    o = formatter.Deserialize(fs);
 
-                o = formatter.Deserialize(fs);
-
-                MMSComposer1.OcxState = (o as AxHost.State);
-
-                fs.Close();
+                    MMSComposer1.OcxState = (o as AxHost.State);
+                }
             }
             catch (Exception)
             {
@@ -256,7 +255,7 @@ namespace DalvoNix
 
         private bool _ClientSaved = false;
         /// <summary>
-        /// This is true only after SaveAndClose ran with at least one slide.
+        /// This is true only after SaveAndClose wrote the file of at least one slide.
         /// </summary>
         public bool ClientPressedSave { get { return _ClientSaved; } }
 
@@ -279,22 +278,21 @@ namespace DalvoNix
             {
                 // The file name here must match the one stored in XmlFile and the one deleted on
                 // discard.
-                System.IO.Stream smilFile = System.IO.File.OpenWrite(Tempdir.FullName + @"\" + @"Multimedia.tmmms");
+                using (System.IO.Stream smilFile = System.IO.File.OpenWrite(Tempdir.FullName + @"\" + @"Multimedia.tmmms"))
+                {
+                    formatter.Serialize(smilFile, MMSComposer1.OcxState);
+                }
 
-                formatter.Serialize(smilFile, MMSComposer1.OcxState);
-
-                smilFile.Close();
-                smilFile.Dispose();
+                // The flag and path are set, once the file is written, before Close because
+                // FormClosing reads _ClientSaved to decide whether to prompt.
+                _ClientSaved = true;
+                _XmlFile = Tempdir.FullName + @"\" + @"Multimedia.tmmms";
             }
             catch (Exception ex)
             {
                 LoggerClass.LoggerObj.error(ex);
             }
 
-            // The flag and path are set before Close because FormClosing reads _ClientSaved to
-            // decide whether to prompt.
-            _ClientSaved = true;
-            _XmlFile = Tempdir.FullName + @"\" + @"Multimedia.tmmms";
             Close();
         }
 
@@ -362,8 +360,8 @@ namespace DalvoNix
         private void MMSAddMutlimediaForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // The prompt appears only while the form is shown, nothing was saved and at least one
-            // slide exists. SaveAndClose sets _ClientSaved before calling Close, so the save path
-            // never asks here and never deletes the file it just wrote.
+            // slide exists. SaveAndClose sets _ClientSaved, once the file is written, before calling
+            // Close, so the save path never asks here and never deletes the file it just wrote.
             if ((this.Visible) && (!this._ClientSaved)
                 && (MMSComposer1.GetSlideCount() != 0))
             {

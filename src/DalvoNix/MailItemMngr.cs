@@ -226,6 +226,7 @@ namespace DalvoNix
                                             Clipboard.SetDataObject(img, true);
                                             CommandButton.FaceId = 0;
                                             CommandButton.PasteFace();
+                                            img.Dispose();
                                         }
                                     }
                                     else
@@ -1037,7 +1038,10 @@ namespace DalvoNix
                 }
                 if (Interlocked.Read(ref RecorderCounter) != 0)
                 {
-                    Monitor.Enter(this.RecorderForms);
+                    // The lock is held on the dictionary itself, which the field no longer
+                    // refers to once it is cleared below.
+                    System.Collections.Generic.Dictionary<long, RecorderForm> forms = this.RecorderForms;
+                    Monitor.Enter(forms);
                     try
                     {
                         foreach (KeyValuePair<long, RecorderForm> kvp in this.RecorderForms)
@@ -1050,7 +1054,7 @@ namespace DalvoNix
                     }
                     finally
                     {
-                        Monitor.Exit(this.RecorderForms);
+                        Monitor.Exit(forms);
                     }
                 }
             }
@@ -1369,6 +1373,10 @@ namespace DalvoNix
             {
                 if (e.Message == "Error logging in")
                     return;
+                // The mail stays unsent in its window, and the user is told why.
+                TM.LoggerClass.LoggerObj.error(e);
+                pbHandled = true;
+                System.Windows.Forms.MessageBox.Show("Error sending message.\nDetails:\n" + e.Message);
             }
         }
         /// <summary>
@@ -1480,7 +1488,12 @@ namespace DalvoNix
                     }
                 }
             }
-            catch { TM.LoggerClass.LoggerObj.error("ProcessMMS() : Caught exception"); }
+            catch
+            {
+                // The send stops here, so the MMS container is not deleted without its parts.
+                TM.LoggerClass.LoggerObj.error("ProcessMMS() : Caught exception");
+                throw;
+            }
 
             // Every file the composer produced becomes its own attachment. The .tmmms container is
             // deleted afterwards, so only the rendered parts are sent.
@@ -1517,8 +1530,9 @@ namespace DalvoNix
 
                 sendSuccessfull = senderObj.Send();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                TM.LoggerClass.LoggerObj.error(ex);
                 return false;
             }
             return sendSuccessfull;
@@ -1552,8 +1566,8 @@ namespace DalvoNix
                     string soundFile = null;
                     RecorderDialog = new RecorderDialogWrapperClass();
                     IntPtr hrecorderWindow = DalvoNix.MailItemMngr.FindWindow(null, this.myMailItem.GetInspector.Caption);
-                    // The timestamp uses a 12-hour clock.
-                    RecorderDialog.Open(RecorderForm.TempFileName + System.DateTime.Now.ToString("MMddyy-hhmmss") + "." + RecorderForm.TempFileExtension, (int)hrecorderWindow);
+                    // The timestamp uses a 24-hour clock.
+                    RecorderDialog.Open(RecorderForm.TempFileName + System.DateTime.Now.ToString("MMddyy-HHmmss") + "." + RecorderForm.TempFileExtension, (int)hrecorderWindow);
                     while (RecorderDialog.IsOpen() == 1)
                     {
                         Thread.Sleep(200);

@@ -20,7 +20,7 @@ namespace DalvoNix
         #region Events
         private void RecorderForm_Load(object sender, System.EventArgs e)
         {
-            RecorderObj.SetSoundFile(TempFileName + System.DateTime.Now.ToString("MMddyy-hhmmss") + "." + TempFileExtension);
+            RecorderObj.SetSoundFile(TempFileName + System.DateTime.Now.ToString("MMddyy-HHmmss") + "." + TempFileExtension);
         }
         #endregion
 

@@ -97,8 +97,8 @@ namespace DalvoNix
                         throw new Exception("Strange xml");
                     // The status is parsed as Int64 and then narrowed to the enum. A value not in
                     // the enum reaches the default branch of SearchForErrors. If parsing or a
-                    // required node fails, the catch swallows it and the status stays 0, which is
-                    // also the default branch, and Sent is left as it was.
+                    // required node fails, the catch keeps the error as the description and the
+                    // status stays 0, which is also the default branch, where the send fails.
                     _responsestatus = (ResponseStatusEnum)(int)Int64.Parse(statnode.InnerText);
 
                     XmlNode statdescnode = xml.SelectSingleNode("/TELEMESSAGE/TELEMESSAGE_CONTENT/RESPONSE/RESPONSE_STATUS_DESC");
@@ -115,8 +115,9 @@ namespace DalvoNix
                     if (messageKeynode != null) //For validation errors there won't be any message id
                         _messagekey = messageKeynode.InnerText;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _responsedesc = ex.Message;
                 }
             }
 
@@ -196,6 +197,8 @@ namespace DalvoNix
                     LoggerObj.error("Message sending failed with response status: " + response.ResponseStatus.ToString() + " Description: " + response.ResponseDescription);
                     break;
                 default:
+                    Sent = false;
+                    LastError += response.ResponseDescription;
                     LoggerObj.error("Unknown response from server: " + response.ResponseStatus.ToString() + " Description: " + response.ResponseDescription);
                     break;
             }
@@ -432,20 +435,18 @@ namespace DalvoNix
             }
             
             SendSMTP();
-            // Recipients.Count is checked after SendSMTP. When the mail has no recipients left, it
-            // is counted as handled. If the gateway accepted it, both the item and the newest item
-            // in Deleted Items are deleted; a refused one stays unsent.
+            // Recipients.Count is checked after SendSMTP. When the mail has no recipients left, Sent
+            // keeps the gateway's verdict. If the gateway accepted it, the item is moved to Deleted
+            // Items and deleted there; a refused one stays unsent.
             if (MailItem.Recipients.Count == 0)
             {
                 if (Sent)
                 {
                     OutLook.MAPIFolder oDeletedItemsFolder = MailItem.Application.Session.GetDefaultFolder(
                         OutLook.OlDefaultFolders.olFolderDeletedItems);
-                    MailItem.Delete();
-                    OutLook.MailItem itemLast = oDeletedItemsFolder.Items.GetLast() as OutLook.MailItem;
+                    OutLook.MailItem itemLast = MailItem.Move(oDeletedItemsFolder) as OutLook.MailItem;
                     itemLast.Delete();
                 }
-                Sent = true;
             }
             else
                 Sent = false;
@@ -626,13 +627,15 @@ namespace DalvoNix
             {
                 try
                 {
-                    // Save failures are ignored here. The later File.Exists check in AddAttachMent
-                    // then throws FileNotFoundException for that attachment.
-                    attachment.SaveAsFile(TempDir.FullName + "\\" + attachment.FileName);
+                    // Save failures are logged here. The later File.Exists check in AddAttachMent
+                    // then throws FileNotFoundException for that attachment. Each attachment gets
+                    // a folder of its own, so attachments with the same file name stay apart.
+                    attachment.SaveAsFile(TempDir.CreateSubdirectory(attachment.Index.ToString()).FullName + "\\" + attachment.FileName);
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LoggerObj.error(ex);
                 }
 
             }
@@ -647,7 +650,7 @@ namespace DalvoNix
             {
                 // This path must match the one SaveAllAttachmentsToTMPFolder used, so that the
                 // saved file is found.
-                String path = TempDir.FullName + "\\" + attachment.FileName;
+                String path = TempDir.FullName + "\\" + attachment.Index + "\\" + attachment.FileName;
                 AddAttachMent(path, attachment.DisplayName);
 
             }

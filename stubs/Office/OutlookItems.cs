@@ -58,6 +58,17 @@ namespace Microsoft.Office.Interop.Outlook
             else
                 deleted.AddItem(this);
         }
+
+        /// <summary>
+        /// Files the item in another folder and returns it.
+        /// </summary>
+        public object Move(MAPIFolder DestFldr)
+        {
+            if (folder != null)
+                folder.Items.list.Remove(this);
+            DestFldr.AddItem(this);
+            return this;
+        }
     }
 
     public interface _MailItem
@@ -84,6 +95,7 @@ namespace Microsoft.Office.Interop.Outlook
         Inspector GetInspector { get; }
         void Save();
         void Delete();
+        object Move(MAPIFolder DestFldr);
         void Display(object Modal);
     }
 
@@ -124,8 +136,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         /// <summary>
         /// Raises Application.ItemSend (not again for a Send made by an ItemSend handler). Unless
-        /// cancelled the mail is marked Sent, filed in Sent Items (dropped with
-        /// DeleteAfterSubmit) and its window closes.
+        /// cancelled, or left with no recipients (Outlook does not send such a mail), the mail is
+        /// marked Sent, filed in Sent Items (dropped with DeleteAfterSubmit) and its window closes.
         /// </summary>
         public void Send()
         {
@@ -144,7 +156,7 @@ namespace Microsoft.Office.Interop.Outlook
                     sending = false;
                 }
             }
-            if (cancel || Sent || removed)
+            if (cancel || Sent || removed || Recipients.Count == 0)
                 return;
             Sent = true;
             if (folder != null)
@@ -354,6 +366,8 @@ namespace Microsoft.Office.Interop.Outlook
         public string FileName { get; }
         public string DisplayName { get; }
         public int Size { get { return data.Length; } }
+        /// <summary>The attachment's place in the mail, 1 for the first.</summary>
+        public int Index { get { return owner.list.IndexOf(this) + 1; } }
 
         public void SaveAsFile(string Path) { File.WriteAllBytes(Attachments.LocalPath(Path), data); }
 

@@ -100,6 +100,26 @@ namespace DalvoNix.Tests
             }
         }
 
+        /// <summary>A multimedia part the composer cannot read stops the send: the user is told and
+        /// the mail keeps it.</summary>
+        [Fact]
+        public void UnreadableMultimediaIsShownAndMailKeepsIt()
+        {
+            using (Host host = new Host().Press("Yes").Press("OK"))
+            {
+                MailItem mail = NewMail(host, "Slides", "MMS-15550000002@sms.example.net");
+                string broken = Path.Combine(Path.GetTempPath(), "Multimedia.tmmms");
+                File.WriteAllText(broken, "not a composition");
+                mail.Attachments.Add(broken, OlAttachmentType.olByValue, 1, "Multimedia.tmmms");
+                long log = Gateway.LogLength;
+                ((_MailItem)mail).Send();
+                Assert.False(mail.Sent);
+                Assert.Equal(log, Gateway.LogLength);
+                Assert.Equal("Multimedia.tmmms", mail.Attachments.Cast<Attachment>().Single().FileName);
+                Assert.Contains("Error sending message", host.Shown.Last());
+            }
+        }
+
         [Fact]
         public void GatewayRefusalIsShownAndMailStaysUnsent()
         {
