@@ -116,7 +116,7 @@ namespace DalvoNix
             System.Windows.Forms.IDataObject oldClipboard = Clipboard.GetDataObject();
             try
             {
-                functionx(MainElement, ourBar);
+                CreateToolbarControls(MainElement, ourBar);
 
             }
             finally
@@ -125,14 +125,14 @@ namespace DalvoNix
                 if (oldClipboard != null)
                     Clipboard.SetDataObject(oldClipboard);
             }
-            TM.LoggerClass.LoggerObj.debug("CreateOutlook2003Toolbars():Finished Functionx");
+            TM.LoggerClass.LoggerObj.debug("CreateOutlook2003Toolbars():Finished CreateToolbarControls");
             ourBar.Visible = true;
 
         }
-        private void functionx(XmlNode MainElement, Office.CommandBar ourBar)
+        private void CreateToolbarControls(XmlNode MainElement, Office.CommandBar ourBar)
         {
-            TM.LoggerClass.LoggerObj.debug("functionx():start");
-            TM.LoggerClass.LoggerObj.debug(string.Format("functionx():Got {0} Tabs", MainElement.ChildNodes.Count));
+            TM.LoggerClass.LoggerObj.debug("CreateToolbarControls():start");
+            TM.LoggerClass.LoggerObj.debug(string.Format("CreateToolbarControls():Got {0} Tabs", MainElement.ChildNodes.Count));
             foreach (XmlNode Child in MainElement.ChildNodes)
             {
                 if (Child.NodeType == XmlNodeType.Comment)
@@ -140,7 +140,7 @@ namespace DalvoNix
                 if (Child.Name != "tab")
                     throw (new Exception("expecting a tab"));
 
-                TM.LoggerClass.LoggerObj.debug(string.Format("functionx():Got {0} Groups", Child.ChildNodes.Count));
+                TM.LoggerClass.LoggerObj.debug(string.Format("CreateToolbarControls():Got {0} Groups", Child.ChildNodes.Count));
                 foreach (XmlNode Group in Child.ChildNodes)
                 {
                     if (Group.NodeType == XmlNodeType.Comment)
@@ -150,11 +150,11 @@ namespace DalvoNix
                     // A hidden group is skipped together with all of its controls.
                     if (!Connect.ShouldControlBeVisible(Group.Attributes["id"].Value))
                     {
-                        TM.LoggerClass.LoggerObj.debug(string.Format("functionx():Group {0} Disabled", Group.Attributes["id"].Value));
+                        TM.LoggerClass.LoggerObj.debug(string.Format("CreateToolbarControls():Group {0} Disabled", Group.Attributes["id"].Value));
                         continue;
                     }
                     bool FirstInGroup = true;
-                    TM.LoggerClass.LoggerObj.debug(string.Format("functionx():Got {0} Buttons", Group.ChildNodes.Count));
+                    TM.LoggerClass.LoggerObj.debug(string.Format("CreateToolbarControls():Got {0} Buttons", Group.ChildNodes.Count));
                     foreach (XmlNode Button in Group.ChildNodes)
                     {
                         if (Button.NodeType == XmlNodeType.Comment)
@@ -371,9 +371,9 @@ namespace DalvoNix
                             // length. Example: subject " Hi " (2) and body "Hello world\r\n" (11)
                             // give 13. An empty or blank body counts only the subject.
                             if (string.IsNullOrEmpty(content))
-                                NumChars = (UInt32)(String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length));
+                                NumChars = String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length);
                             else
-                                NumChars = (UInt32)(String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length)) + Convert.ToUInt32(myMailItem.Body.Trim().Length);
+                                NumChars = (String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length)) + Convert.ToUInt32(myMailItem.Body.Trim().Length);
 
                             SMSCount = CalculateNumberOfSMSMessages(myMailItem);
                             string charCount = NumChars + "";
@@ -400,9 +400,9 @@ namespace DalvoNix
                         content = MailItem.Body.Trim();
 
                     if (string.IsNullOrEmpty(content))
-                        NumChars = (UInt32)(String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length));
+                        NumChars = String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length);
                     else
-                        NumChars = (UInt32)(String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length)) + Convert.ToUInt32(myMailItem.Body.Trim().Length);
+                        NumChars = (String.IsNullOrEmpty(myMailItem.Subject) ? 0 : Convert.ToUInt32(myMailItem.Subject.Trim().Length)) + Convert.ToUInt32(myMailItem.Body.Trim().Length);
                     SMSCount = CalculateNumberOfSMSMessages(myMailItem);
                     string charCount = NumChars + "";
                     if (SMSCount > 1)
@@ -444,7 +444,6 @@ namespace DalvoNix
                 if (recip.AddressEntry.DisplayType == Outlook.OlDisplayType.olPrivateDistList)
                 {
                     // yes.. expand it!
-                    int NumOfMembers = recip.AddressEntry.Members.Count;
                     Outlook.AddressEntries addrEnt = recip.AddressEntry.Members;
                     foreach (Outlook.AddressEntry addres in addrEnt)
                     {
@@ -582,10 +581,10 @@ namespace DalvoNix
 
             if (i_HasFaxRecipients && !bNeedToPrompt)
             {
-                bool bLimitMMSMessageSize = Cloud.get_IniBool(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeIsLimitedFax", false);
+                bool bLimitFaxMessageSize = Cloud.get_IniBool(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeIsLimitedFax", false);
                 iMaxMessageSizeInBytes = Convert.ToUInt32(Cloud.get_IniInt(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeFax", 512000));
 
-                if (bLimitMMSMessageSize && getAttachmentsTotalSize(item) > iMaxMessageSizeInBytes)
+                if (bLimitFaxMessageSize && getAttachmentsTotalSize(item) > iMaxMessageSizeInBytes)
                 {
                     strCaption = Cloud.get_IniString(Cloud.SECT_RESOURCES, "MaxMessageSizeWarningCaption", "Message size exceeded");
                     strMessage = Cloud.get_IniString(Cloud.SECT_RESOURCES, "MaxMessageSizeWarningFax", "Fax message size limit of %d Bytes.");
@@ -595,10 +594,10 @@ namespace DalvoNix
 
             if (i_HasVoiceRecipients && !bNeedToPrompt)
             {
-                bool bLimitMMSMessageSize = Cloud.get_IniBool(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeIsLimitedVoice", false);
+                bool bLimitVoiceMessageSize = Cloud.get_IniBool(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeIsLimitedVoice", false);
                 iMaxMessageSizeInBytes = Convert.ToUInt32(Cloud.get_IniInt(Cloud.SECT_TELEMESSAGE, "MaxMessageSizeVoice", 512000));
 
-                if (bLimitMMSMessageSize && getAttachmentsTotalSize(item) > iMaxMessageSizeInBytes)
+                if (bLimitVoiceMessageSize && getAttachmentsTotalSize(item) > iMaxMessageSizeInBytes)
                 {
                     strCaption = Cloud.get_IniString(Cloud.SECT_RESOURCES, "MaxMessageSizeWarningCaption", "Message size exceeded");
                     strMessage = Cloud.get_IniString(Cloud.SECT_RESOURCES, "MaxMessageSizeWarningVoice", "Voice message size limit of %d Bytes.");
@@ -909,14 +908,12 @@ namespace DalvoNix
                 {
                     // attempt to search for the mms attachment and delete if necessary
                     TM.LoggerClass.LoggerObj.debug("Outlook 2007: mms wasn't saved, probably discarded");
-                    Outlook.Attachment att = null;
                     foreach (Outlook.Attachment attachment in myMailItem.Attachments)
                     {
                         if (attachment.FileName.EndsWith(".tmmms"))
                         {
                             TM.LoggerClass.LoggerObj.debug("Outlook 2007: found mms attachement, deleting");
-                            att = attachment;
-                            att.Delete();
+                            attachment.Delete();
                             MmsSMILFile = null;
                             break;
                         }
@@ -1234,16 +1231,12 @@ namespace DalvoNix
                             File.Delete(CurrentMultimediaFilename);
                         }
 
-                        MMSFound = false;
-                        att = null;
                         foreach (Outlook.Attachment attachment in myMailItem.Attachments)
                         {
                             if (attachment.FileName.EndsWith(".tmmms"))
                             {
-                                MMSFound = true;
-                                att = attachment;
                                 TM.LoggerClass.LoggerObj.debug("MMS was discarded, deleting mms attachment from mailitem");
-                                att.Delete();
+                                attachment.Delete();
                                 break;
                             }
                         }
@@ -1302,7 +1295,7 @@ namespace DalvoNix
 
             return dtMerged;
         }
-        #region 4ksolidarity
+        #region Sending and Recording
         /// <summary>
         /// pbHandled set to true stops the normal send. The order of steps is fixed: block while
         /// add-in dialogs are open, pass messages with no gateway recipients straight through,
