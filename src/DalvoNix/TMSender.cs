@@ -305,16 +305,16 @@ namespace DalvoNix
         }
         private string ResolveDeviceToDeviceName(XMLMessageLib.tDeviceType type)
         {
-            switch ((int)type)
+            switch (type)
             {
 
-                case (int)XMLMessageLib.tDeviceType.deviceSMS:
+                case XMLMessageLib.tDeviceType.deviceSMS:
                     return Globals.ini.get_IniString("TeleMessage", "PrefSMS");
-                case (int)XMLMessageLib.tDeviceType.deviceFax:
+                case XMLMessageLib.tDeviceType.deviceFax:
                     return Globals.ini.get_IniString("TeleMessage", "PrefFax");
-                case (int)XMLMessageLib.tDeviceType.deviceMMS:
+                case XMLMessageLib.tDeviceType.deviceMMS:
                     return Globals.ini.get_IniString("TeleMessage", "PrefMMS");
-                case (int)XMLMessageLib.tDeviceType.devicePhone:
+                case XMLMessageLib.tDeviceType.devicePhone:
                     return Globals.ini.get_IniString("TeleMessage", "PrefPhone");
                 default:
                     // An empty name tells FillUpXMLMessageRecipients to skip this device.
@@ -324,7 +324,7 @@ namespace DalvoNix
 
         public void FillUpXMLMessageRecipients(List<OutLook.Recipient> Recipients)
         {
-            string PhoneNumber, RecipreintName;
+            string PhoneNumber, RecipientName;
             OutLook.OlMailRecipientType rt;
 
             foreach (XMLMessageLib.tDeviceType TmDevice in new XMLMessageLib.tDeviceType[] 
@@ -345,18 +345,18 @@ namespace DalvoNix
                     foreach (OutLook.Recipient recp in TMRecipients)
                     {
                         PhoneNumber = GetPhoneNumberFromRecipient(recp);
-                        RecipreintName = recp.Name;
+                        RecipientName = recp.Name;
                         rt = (OutLook.OlMailRecipientType)recp.Type;
                         switch (rt)
                         {
                             case OutLook.OlMailRecipientType.olTo:
-                                XMLMessage.RecipientsTo.Add(PhoneNumber, TmDevice, RecipreintName);
+                                XMLMessage.RecipientsTo.Add(PhoneNumber, TmDevice, RecipientName);
                                 break;
                             case OutLook.OlMailRecipientType.olCC:
-                                XMLMessage.RecipientsCC.Add(PhoneNumber, TmDevice, RecipreintName);
+                                XMLMessage.RecipientsCC.Add(PhoneNumber, TmDevice, RecipientName);
                                 break;
                             case OutLook.OlMailRecipientType.olBCC:
-                                XMLMessage.RecipientsBCC.Add(PhoneNumber, TmDevice, RecipreintName);
+                                XMLMessage.RecipientsBCC.Add(PhoneNumber, TmDevice, RecipientName);
                                 break;
                         }
                     }
