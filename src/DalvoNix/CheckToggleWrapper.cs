@@ -130,8 +130,7 @@ namespace DalvoNix
         /// </summary>
         public bool Change()
         {
-            bool f0 =(!Checked);
-            return Checked = f0;
+            return Checked = !Checked;
         }
 
 

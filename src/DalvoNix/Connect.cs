@@ -165,7 +165,7 @@ namespace DalvoNix
                         }
                         // Stores 1 for "now on" and 0 for "now off" (a cancelled click stays off),
                         // under the control's name.
-                        TM.Config.Cloud.set_RegInt(controlName, (int)(state || CancelDefault ? 0 : 1));
+                        TM.Config.Cloud.set_RegInt(controlName, state || CancelDefault ? 0 : 1);
                     }
                     break;
                 case CheckToggleWrapper.CONTROL_NAME_REMINDER:
@@ -187,7 +187,7 @@ namespace DalvoNix
                         }
                         // Same inverted encoding as for forwarding: the registry keeps the state
                         // the button moves to.
-                        TM.Config.Cloud.set_RegInt(controlName, (int)(state ? 0 : 1));
+                        TM.Config.Cloud.set_RegInt(controlName, state ? 0 : 1);
                     }
                     break;
                 case CheckToggleWrapper.CONTROL_NAME_EMAIL_REPLY:
@@ -213,7 +213,7 @@ namespace DalvoNix
 
                             // state is always false on this branch, so valid starts at 0 and only
                             // the dialog can raise it.
-                            int valid = state ? (int)1 : (int)0;
+                            int valid = state ? 1 : 0;
                             cancelBySelf = Globals.TelemessageSharedDialogsObject.ShowEmail(ref FwMmsToAddress, ref valid, null);
                             // The click is cancelled when the dialog reports self-cancel or leaves
                             // valid at 0; only a confirmed address is saved to the settings.
@@ -227,7 +227,7 @@ namespace DalvoNix
                             // Turning off writes 0 to the registry and clears the forwarding
                             // address. Turning on never writes here, so the stored value for this
                             // control changes only when it is switched off.
-                            TM.Config.Cloud.set_RegInt(controlName, (int)(state ? 0 : 1));
+                            TM.Config.Cloud.set_RegInt(controlName, state ? 0 : 1);
                             Globals.UserInternetSettings.FwMmsToAddress = "";
                         }
                         break;
@@ -453,10 +453,6 @@ namespace DalvoNix
                     MessageBox.Show("Error parsing XML");
                     throw;
                 }
-                catch (Exception)
-                {
-                    throw;
-                }
             }
         }
         public System.Xml.XmlDocument OutlookXMLFile
@@ -477,7 +473,6 @@ namespace DalvoNix
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.ToString());
-                    var bla = String.Empty; //use this for debug and we'll know which file was'nt loaded properly
                     throw;
                 }
             }

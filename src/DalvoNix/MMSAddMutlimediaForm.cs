@@ -202,20 +202,9 @@ namespace DalvoNix
             // such a file.
             formatter.Binder = new OcxStateBinder();
 
-            object o = null;
-
-            try
+            using (FileStream fs = File.OpenRead(SMILFile.FullName))
             {
-                using (FileStream fs = File.OpenRead(SMILFile.FullName))
-                {
-                    o = formatter.Deserialize(fs);
-
-                    MMSComposer1.OcxState = (o as AxHost.State);
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                MMSComposer1.OcxState = formatter.Deserialize(fs) as AxHost.State;
             }
 
             // The "as" cast yields null when the file held some other object, and the constructor

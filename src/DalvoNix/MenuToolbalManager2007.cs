@@ -280,7 +280,6 @@ namespace DalvoNix
                 for (int i = 1, n = lst.Count; i <= n; i++)
                 {
                     XmlNode it = lst[i - 1];
-                    string Id = MenuToolbalMNGR.GetXmlElementAttr(it, "id");
                     string label = MenuToolbalMNGR.GetXmlElementAttr(it, "label");
                     string selected = MenuToolbalMNGR.GetXmlElementAttr(it, "selected");
                     cmb.AddItem(label);
@@ -822,7 +821,7 @@ namespace DalvoNix
             int pos = Convert.ToInt32(Settings.Default["CommandBarTop"]);
             // A stored Top of 0 counts as never saved, and the bar is placed at half the primary
             // screen height. For example, 1080 gives 540.
-            commandBar.Top = pos == 0 ? (int)(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2) : pos;
+            commandBar.Top = pos == 0 ? System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2 : pos;
 
             pos = Convert.ToInt32(Settings.Default["CommandBarLeft"]);
             commandBar.Left = pos;
